@@ -1,0 +1,560 @@
+using System;
+using System.Collections.Generic;
+using System.DirectoryServices;
+using System.Drawing;
+using System.IO;
+using System.Net;
+using System.Text;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using Microsoft.Win32;
+using PelmeVia.Licensing;
+
+namespace PelmeVia.Tools
+{
+    internal sealed partial class MainForm : Form
+    {
+        private TabPage CreateEventsTab()
+        {
+            TabPage tab = new TabPage("События Windows");
+            FlowLayoutPanel bar = Bar();
+            bar.Controls.Add(LabelFor("Журнал:"));
+            eventLogName.DropDownStyle = ComboBoxStyle.DropDownList;
+            eventLogName.Items.AddRange(new object[] { "System", "Application" });
+            eventLogName.SelectedIndex = 0;
+            eventLogName.Width = 150;
+            bar.Controls.Add(eventLogName);
+            bar.Controls.Add(Button("Загрузить последние 200", async (s, e) => await RunEventsAsync()));
+            Label note = LabelFor("Журнал Security не открывается автоматически: для него обычно нужны повышенные права.");
+            note.ForeColor = Color.DimGray;
+            bar.Controls.Add(note);
+            // The Fill grid is added before the Top bar. WinForms docks the last-added control
+            // first, so the bar claims the top edge and the grid fills the rest.
+            tab.Controls.Add(eventGrid);
+            tab.Controls.Add(bar);
+            eventGrid.Dock = DockStyle.Fill;
+            return tab;
+        }
+
+        private TabPage CreateStartupTab()
+        {
+            TabPage tab = new TabPage("Автозагрузка Windows");
+            FlowLayoutPanel bar = Bar();
+            bar.Controls.Add(Button("Обновить", (s, e) => RefreshStartup()));
+            ConfigureButton(startupEnableButton, "Включить", (s, e) => ChangeStartupState(true));
+            ConfigureButton(startupDisableButton, "Отключить", (s, e) => ChangeStartupState(false));
+            bar.Controls.Add(startupEnableButton);
+            bar.Controls.Add(startupDisableButton);
+            Label note = LabelFor("Управление обратимо: отключённые записи сохраняются в резерве SolneVel.");
+            note.ForeColor = Color.DimGray;
+            bar.Controls.Add(note);
+            // The enable and disable buttons follow the selected row, and row styling is reapplied
+            // after every rebind.
+            startupGrid.SelectionChanged += delegate { UpdateStartupButtons(); };
+            startupGrid.DataBindingComplete += delegate { StyleStartupRows(); };
+            tab.Controls.Add(startupGrid);
+            tab.Controls.Add(bar);
+            startupGrid.Dock = DockStyle.Fill;
+            return tab;
+        }
+
+        private TabPage CreateLocalAccountsTab()
+        {
+            TabPage tab = new TabPage("Локальные пользователи");
+            FlowLayoutPanel bar = Bar();
+            bar.Controls.Add(Button("Обновить", async (s, e) => await RefreshLocalAccountsAsync()));
+            Label readOnly = LabelFor("Только просмотр текущего компьютера. Изменение пользователей в preview отключено.");
+            readOnly.ForeColor = Color.DarkRed;
+            bar.Controls.Add(readOnly);
+            SplitContainer split = new SplitContainer { Dock = DockStyle.Fill, SplitterDistance = 610 };
+            UiStateStore.AttachSplitter(split, "LocalAccounts");
+            split.Panel1.Controls.Add(WithTitle("Локальные пользователи", localUserGrid));
+            split.Panel2.Controls.Add(WithTitle("Локальные группы", localGroupGrid));
+            tab.Controls.Add(split);
+            tab.Controls.Add(bar);
+            return tab;
+        }
+
+        private TabPage CreateDomainTab()
+        {
+            TabPage tab = new TabPage("Проверка доменной учётной записи");
+            TableLayoutPanel search = new TableLayoutPanel
+            {
+                Dock = DockStyle.Top,
+                Height = 142,
+                Padding = new Padding(8),
+                ColumnCount = 6,
+                RowCount = 4
+            };
+            // The six columns are: a label, the user field (45%), a label, the domain field (35%),
+            // and two auto-sized button columns.
+            search.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
+            search.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 45));
+            search.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
+            search.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 35));
+            search.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
+            search.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
+            search.Controls.Add(LabelFor("Пользователь:"), 0, 0);
+            domainQuery.Dock = DockStyle.Fill;
+            search.Controls.Add(domainQuery, 1, 0);
+            search.Controls.Add(LabelFor("Домен / Base DN:"), 2, 0);
+            domainName.Dock = DockStyle.Fill;
+            search.Controls.Add(domainName, 3, 0);
+            search.Controls.Add(Button("Проверить", async (s, e) => await CheckDomainUserAsync()), 4, 0);
+            search.Controls.Add(Button("Экспорт карточки", (s, e) => ExportDomainAccount()), 5, 0);
+            search.Controls.Add(LabelFor("Контроллер домена:"), 0, 1);
+            domainController.Dock = DockStyle.Fill;
+            // The controller field spans columns 1 to 3 and lines up under both search fields.
+            search.SetColumnSpan(domainController, 3);
+            search.Controls.Add(domainController, 1, 1);
+            ConfigureButton(domainConnectButton, "Подключиться", async (s, e) => await ConnectDomainAsync());
+            search.Controls.Add(domainConnectButton, 4, 1);
+            ConfigureButton(domainDisconnectButton, "Отключиться", (s, e) => DisconnectDomain());
+            // This button starts disabled.
+            domainDisconnectButton.Enabled = false;
+            search.Controls.Add(domainDisconnectButton, 5, 1);
+            Label connectionNote = new Label
+            {
+                AutoSize = true,
+                ForeColor = Color.DimGray,
+                Text = "Вне домена: укажите контроллер (например dc01.example.local или 192.168.1.10), подключитесь и затем ищите любого пользователя.",
+                Margin = new Padding(3, 5, 3, 0)
+            };
+            search.SetColumnSpan(connectionNote, 6);
+            search.Controls.Add(connectionNote, 0, 2);
+            domainConnectionStatus.AutoSize = true;
+            domainConnectionStatus.ForeColor = Color.DimGray;
+            domainConnectionStatus.Text = "Подключение: текущая учётная запись Windows";
+            domainConnectionStatus.Margin = new Padding(3, 3, 3, 0);
+            search.SetColumnSpan(domainConnectionStatus, 6);
+            search.Controls.Add(domainConnectionStatus, 0, 3);
+            // SuppressKeyPress keeps Enter from reaching the single-line text box, so it only
+            // triggers the check.
+            domainQuery.KeyDown += async (sender, e) => { if (e.KeyCode == Keys.Enter) { e.SuppressKeyPress = true; await CheckDomainUserAsync(); } };
+            Panel adminPanel = new Panel
+            {
+                Dock = DockStyle.Fill,
+                Padding = new Padding(8, 3, 8, 3)
+            };
+            FlowLayoutPanel inventoryBar = new FlowLayoutPanel
+            {
+                Dock = DockStyle.Top,
+                Height = 38,
+                WrapContents = true,
+                AutoScroll = true
+            };
+            FlowLayoutPanel actionsBar = new FlowLayoutPanel
+            {
+                Dock = DockStyle.Fill,
+                Padding = new Padding(0, 2, 0, 0),
+                WrapContents = true,
+                AutoScroll = true
+            };
+            // Minimum and Maximum are set before Value, because a value outside the range is
+            // rejected. The allowed range is 1 to 3650 days.
+            domainInactiveDays.Minimum = 1;
+            domainInactiveDays.Maximum = 3650;
+            domainInactiveDays.Value = 90;
+            domainInactiveDays.Width = 62;
+            domainAdminMode.AutoSize = true;
+            domainAdminMode.Text = LanguageManager.T("Административный режим"); 
+            domainAdminMode.Margin = new Padding(3, 6, 8, 0);
+            domainAdminMode.CheckedChanged += (s, e) => ChangeDomainAdminMode();
+            inventoryBar.Controls.Add(domainAdminMode);
+            ConfigureButton(domainUnlockButton, "Разблокировать", async (s, e) => await ToggleDomainUnlockPreviewAsync());
+            ConfigureButton(domainEnableButton, "Включить", async (s, e) => await ToggleDomainEnablePreviewAsync());
+            ConfigureButton(domainDisableButton, "Отключить", async (s, e) => await ToggleDomainDisablePreviewAsync());
+            ConfigureButton(domainRequirePasswordChangeButton, "Смена пароля при входе", async (s, e) => await RequireDomainPasswordChangePreviewAsync());
+            ConfigureButton(domainResetPasswordButton, "Сбросить пароль", async (s, e) => await ResetDomainPasswordPreviewAsync());
+            inventoryBar.Controls.Add(domainUnlockButton);
+            inventoryBar.Controls.Add(domainEnableButton);
+            inventoryBar.Controls.Add(domainDisableButton);
+            inventoryBar.Controls.Add(domainRequirePasswordChangeButton);
+            inventoryBar.Controls.Add(domainResetPasswordButton);
+            actionsBar.Controls.Add(Button("Все пользователи", async (s, e) => await LoadDomainUsersAsync()));
+            actionsBar.Controls.Add(Button("Заблокированные", async (s, e) => await LoadDomainLockedAsync()));
+            actionsBar.Controls.Add(Button("Отключённые", async (s, e) => await LoadDomainDisabledAsync()));
+            actionsBar.Controls.Add(Button("Истёк срок учётной записи", async (s, e) => await LoadDomainAccountExpiredAsync()));
+            actionsBar.Controls.Add(Button("Истёк пароль", async (s, e) => await LoadDomainPasswordExpiredAsync()));
+            actionsBar.Controls.Add(Button("Неактивные", async (s, e) => await LoadDomainInactiveAsync()));
+            actionsBar.Controls.Add(LabelFor("дней:"));
+            actionsBar.Controls.Add(domainInactiveDays);
+            actionsBar.Controls.Add(Button("Пароль не истекает", async (s, e) => await LoadDomainNoPasswordExpiryAsync()));
+            actionsBar.Controls.Add(Button("Причины блокировки", async (s, e) => await LoadDomainLockoutSourcesAsync()));
+            // The Fill action bar goes in before the Top inventory bar, so the inventory bar sits
+            // above it.
+            adminPanel.Controls.Add(actionsBar);
+            adminPanel.Controls.Add(inventoryBar);
+            // The admin buttons are set up once before any row is selected. Afterwards, a
+            // selection change or a tab switch re-evaluates them.
+            UpdateDomainAdminButtons();
+            // This is an initial distance only. The SizeChanged handler below replaces it once the
+            // pane is wide enough.
+            SplitContainer split = new SplitContainer { Dock = DockStyle.Fill, SplitterDistance = 550 };
+            // Once the pane is at least 800 px wide, give the overview 55%
+            // of it, a single time.
+            bool domainSplitInitialized = false;
+            split.SizeChanged += delegate
+            {
+                if (!domainSplitInitialized && split.ClientSize.Width >= 800)
+                {
+                    // For example, a pane 1000 px wide gets a splitter at 550 px.
+                    split.SplitterDistance = (int)(split.ClientSize.Width * 0.55);
+                    domainSplitInitialized = true;
+                }
+            };
+            UiStateStore.AttachSplitter(split, "DomainAccounts");
+            split.Panel1.Controls.Add(WithTitle("Карточка состояния", domainOverview));
+            domainResultTabs.Dock = DockStyle.Fill;
+            TabPage groupsTab = new TabPage("Группы и источники прав");
+            domainGroupGrid.Dock = DockStyle.Fill;
+            groupsTab.Controls.Add(domainGroupGrid);
+            TabPage issuesTab = new TabPage("Проблемные учётные записи");
+            domainIssueGrid.Dock = DockStyle.Fill;
+            issuesTab.Controls.Add(domainIssueGrid);
+            TabPage lockoutTab = new TabPage("События блокировки");
+            domainLockoutGrid.Dock = DockStyle.Fill;
+            lockoutTab.Controls.Add(domainLockoutGrid);
+            domainResultTabs.TabPages.Add(groupsTab);
+            domainResultTabs.TabPages.Add(issuesTab);
+            domainResultTabs.TabPages.Add(lockoutTab);
+            split.Panel2.Controls.Add(domainResultTabs);
+            domainIssueGrid.SelectionChanged += delegate { UpdateDomainAdminButtons(); };
+            domainResultTabs.SelectedIndexChanged += delegate { UpdateDomainAdminButtons(); };
+            // A double-click on the header row has a row index of -1 and is ignored.
+            domainIssueGrid.CellDoubleClick += async (sender, e) => { if (e.RowIndex >= 0) await RunDomainUserSearchAsync(GetLocalizedValue(domainIssueGrid.Rows[e.RowIndex], "ДолжностьИспользование", "InUse")); };
+            Panel actionsPanel = new Panel { Dock = DockStyle.Top, Height = 270 };
+            search.Dock = DockStyle.Top;
+            // The same docking order applies here. The search table takes the top of the 270 px
+            // panel and the admin panel fills what remains.
+            actionsPanel.Controls.Add(adminPanel);
+            actionsPanel.Controls.Add(search);
+            tab.Controls.Add(split);
+            tab.Controls.Add(actionsPanel);
+            return tab;
+        }
+
+        private async Task RunNetwork(string operation, Func<string, Task<string>> action)
+        {
+            // This adapter ignores streamed lines. Only the final report is shown.
+            await RunNetworkStreaming(operation, (host, log) => action(host));
+        }
+
+        // Variant that streams diagnostic lines into the output box as they
+        // arrive, so long operations are visible progressively and the UI
+        // stays responsive while waiting.
+        private async Task RunNetworkStreaming(string operation, Func<string, Action<string>, Task<string>> action)
+        {
+            // Surrounding brackets are stripped, so "[::1]" becomes "::1". The cleaned value is
+            // then written to both editors so the hidden one stays in sync.
+            string host = (networkHostEditorUsesRussian ? networkHost.Text : networkHostManual.Text).Trim().Trim('[', ']');
+            networkHost.Text = networkHostManual.Text = host;
+            if (host.Length == 0)
+            {
+                MessageBox.Show(this, "Укажите целевой хост.", Text, MessageBoxButtons.OK, MessageBoxIcon.Information);
+                return;
+            }
+
+            SetBusy(operation + "…", true);
+            networkProgressBar.Minimum = 0;
+            // Math.Max keeps the range non-empty when TotalSteps is zero.
+            networkProgressBar.Maximum = Math.Max(1, NetworkCheck.TotalSteps);
+            networkProgressBar.Value = 0;
+            networkProgressBar.Visible = true;
+            networkOutput.Clear();
+            try
+            {
+                // Progress<T> is created on the UI thread, so its callback runs there and may
+                // touch the controls directly.
+                IProgress<string> progress = new Progress<string>(line =>
+                {
+                    networkOutput.AppendText(line + Environment.NewLine);
+                    // The guard stops the increment at TotalSteps. With zero steps the Maximum is
+                    // 1 and the value stays 0, so it never goes past Maximum.
+                    if (networkProgressBar.Value < NetworkCheck.TotalSteps)
+                        networkProgressBar.Value++;
+                });
+                string report = await action(host, progress.Report);
+                networkOutput.AppendText(report + Environment.NewLine);
+                networkOutput.SelectionStart = 0;
+                SplitNetworkReport();
+                Ui.FormatReport(networkOutput);
+                Ui.FormatReport(networkSummaryOutput);
+                // RDP detection is refreshed only for this exact operation label, so renaming the
+                // button text disables the refresh.
+                if (operation == "Проверить RDP") RefreshRdpDetection();
+            }
+            catch (Exception ex) { Ui.ShowError(this, ex); }
+            finally { networkProgressBar.Visible = false; SetBusy("Готово", false); }
+        }
+
+        private void UpdateNetworkHostEditor()
+        {
+            bool russian = string.Equals(LanguageManager.CurrentCode, "ru", StringComparison.OrdinalIgnoreCase);
+            string value = null;
+            // Russian uses the combo box, other languages the text box.
+            // Carry the typed text over when the language switches.
+            if (networkHostEditorInitialized && russian && !networkHostEditorUsesRussian)
+                value = networkHostManual.Text;
+            else if (networkHostEditorInitialized && !russian && networkHostEditorUsesRussian)
+                value = networkHost.Text;
+
+            networkHost.Visible = russian;
+            networkHostManual.Visible = !russian;
+            if (value != null)
+            {
+                if (russian) networkHost.Text = value;
+                else networkHostManual.Text = value;
+            }
+
+            // The editor state is recorded only after the text is copied, so the next call can
+            // detect a language switch. On the first call nothing is copied.
+            networkHostEditorInitialized = true;
+            networkHostEditorUsesRussian = russian;
+            if (russian) networkHost.BringToFront();
+            else networkHostManual.BringToFront();
+        }
+
+        private async Task ShowPublicIp()
+        {
+            SetBusy("Узнаю внешний IP…", true);
+            try
+            {
+                string url = null;
+                string body = null;
+                WebClient client = null;
+                try
+                {
+                    client = new WebClient();
+                    string[] endpoints = new[] { "https://api.ipify.org", "https://ifconfig.me/ip", "https://icanhazip.com" };
+                    // The endpoints are tried in order and the first answer wins. Failures are
+                    // swallowed, so body stays null only if all three fail.
+                    foreach (string candidate in endpoints)
+                    {
+                        try
+                        {
+                            url = candidate;
+                            // The single WebClient is reused only one request at a time, because
+                            // each download is awaited before the next starts.
+                            body = await client.DownloadStringTaskAsync(url);
+                            break;
+                        }
+                        catch
+                        {
+                            // next endpoint
+                        }
+                    }
+                    if (body == null) throw new InvalidOperationException("нет ответа ни от одного сервиса определения IP");
+                }
+                finally
+                {
+                    if (client != null) client.Dispose();
+                }
+                // The trim removes the trailing newline some services add.
+                string ip = body.Trim();
+                if (ip.StartsWith("::ffff:")) ip = ip.Substring(7);
+                string checkedAt = DateTime.Now.ToString("dd.MM.yyyy HH:mm:ss",
+                    System.Globalization.CultureInfo.InvariantCulture);
+                string line = string.Concat("Внешний IP: ", ip, System.Environment.NewLine, "Проверено: ", checkedAt, System.Environment.NewLine).ToString(System.Globalization.CultureInfo.InvariantCulture);
+                networkOutput.Text = line;
+                networkSummaryOutput.Text = line;
+                Ui.FormatReport(networkOutput);
+                Ui.FormatReport(networkSummaryOutput);
+            }
+            catch (Exception ex)
+            {
+                Ui.ShowError(this, ex);
+            }
+            finally { SetBusy("Готово", false); }
+        }
+
+        private void RefreshSystem()
+        {
+            SetBusy("Сбор сведений о системе…", true);
+            try
+            {
+                currentSystemReport = SystemDiagnostics.BuildReport();
+                string summary;
+                string network;
+                SplitSystemReport(currentSystemReport, out summary, out network);
+                systemOutput.Text = summary;
+                systemNetworkOutput.Text = network;
+                ApplySystemReportFormatting();
+            }
+            catch (Exception ex) { Ui.ShowError(this, ex); }
+            finally { SetBusy("Готово", false); }
+        }
+
+        private void ApplySystemReportFormatting()
+        {
+            ApplySystemReportFormatting(systemOutput);
+            ApplySystemReportFormatting(systemNetworkOutput);
+        }
+
+        private static void SplitSystemReport(string report, out string summary, out string network)
+        {
+            StringBuilder summaryText = new StringBuilder();
+            StringBuilder networkText = new StringBuilder();
+            string networkHeader = LanguageManager.T("Сетевые интерфейсы:");
+            int target = 0;
+            using (StringReader reader = new StringReader(report ?? ""))
+            {
+                string line;
+                while ((line = reader.ReadLine()) != null)
+                {
+                    // This is a small state machine. 0 sends lines to the summary. 1 covers the
+                    // connectivity block up to its first empty line, and that empty line is
+                    // dropped. 2 runs from the network header to the end. Header lines go to the
+                    // network text. The connectivity header is matched literally and the network
+                    // header through LanguageManager.T, so both must match the report text
+                    // exactly.
+                    if (string.Equals(line, "Доступность интернета:", StringComparison.Ordinal)) target = 1;
+                    else if (string.Equals(line, networkHeader, StringComparison.Ordinal)) target = 2;
+                    else if (target == 1 && line.Length == 0) { target = 0; continue; }
+                    if (target == 0) summaryText.AppendLine(line);
+                    else networkText.AppendLine(line);
+                }
+            }
+            // Trailing blank lines are trimmed, then one newline is added back. An empty or null
+            // report yields just a newline.
+            summary = summaryText.ToString().TrimEnd() + Environment.NewLine;
+            network = networkText.ToString().TrimEnd() + Environment.NewLine;
+        }
+
+        private static void ApplySystemReportFormatting(RichTextBox output)
+        {
+            int selectionStart = output.SelectionStart;
+            int selectionLength = output.SelectionLength;
+            output.SuspendLayout();
+            try
+            {
+            // Every pass first resets the whole text to default formatting, so styling left over
+            // from an earlier report never lingers.
+            output.SelectAll();
+            output.SelectionColor = output.ForeColor;
+            output.SelectionBackColor = output.BackColor;
+            output.SelectionFont = output.Font;
+
+            string text = output.Text;
+            int index = 0;
+            bool currentInterfaceIsUp = false;
+            bool currentInterfaceHasValue = false;
+            string summaryHeader = LanguageManager.T("Имя ПК:");
+            string domainHeader = LanguageManager.T("Домен:");
+            string userHeader = LanguageManager.T("Пользователь:");
+            string networkHeader = LanguageManager.T("Сетевые интерфейсы:");
+            string connectivityHeader = "Доступность интернета:";
+            string lowDiskWarning = LanguageManager.T("ВНИМАНИЕ: свободно менее 10%");
+            string downText = LanguageManager.T("Down");
+            // One bold font is shared by all header lines and disposed once the pass ends.
+            using (Font headerFont = new Font(output.Font, FontStyle.Bold))
+            {
+            while (index < text.Length)
+            {
+                int nextLine = text.IndexOf('\n', index);
+                int lineEnd = nextLine < 0 ? text.Length : nextLine;
+                int length = lineEnd - index;
+                // This strips the CR of a CRLF ending so that the header comparisons see the bare
+                // line text.
+                if (length > 0 && text[index + length - 1] == '\r') length--;
+                string line = text.Substring(index, length);
+                bool isSummaryHeader = line.StartsWith(summaryHeader, StringComparison.Ordinal) ||
+                    line.StartsWith(domainHeader, StringComparison.Ordinal) ||
+                    line.StartsWith(userHeader, StringComparison.Ordinal);
+                bool isSectionHeader = string.Equals(line, networkHeader, StringComparison.Ordinal);
+                // A result line needs the marker at its start after trimming. The OK/НЕТ checks
+                // below match the marker anywhere, so they only pick the colour.
+                bool isResultHeader = string.Equals(line, connectivityHeader, StringComparison.Ordinal) ||
+                    line.StartsWith("Интернет:", StringComparison.Ordinal) ||
+                    line.TrimStart().StartsWith("[OK]", StringComparison.Ordinal) ||
+                    line.TrimStart().StartsWith("[НЕТ]", StringComparison.Ordinal);
+                bool isPingOk = line.IndexOf("[OK]", StringComparison.Ordinal) >= 0;
+                bool isPingNo = line.IndexOf("[НЕТ]", StringComparison.Ordinal) >= 0;
+                bool isLowDiskSpace = line.IndexOf(lowDiskWarning, StringComparison.Ordinal) >= 0;
+                // An interface line is indented by exactly two spaces. Four or more spaces mark
+                // the detail lines under it, so the second check keeps those from resetting the
+                // interface state.
+                bool isInterfaceHeader = currentInterfaceHasValue && line.StartsWith("  ", StringComparison.Ordinal) && !line.StartsWith("    ", StringComparison.Ordinal);
+                if (isSectionHeader)
+                {
+                    // Tracking starts at the network section header and stays on for the rest of
+                    // the text. Lines before that header never get interface colouring.
+                    currentInterfaceHasValue = true;
+                    currentInterfaceIsUp = false;
+                }
+                else if (isInterfaceHeader)
+                {
+                    // The flag becomes true when an interface line contains the localized or the
+                    // English "Down" text. Such interfaces fall into the default-colour branch
+                    // below, and their IP lines are not highlighted.
+                    currentInterfaceIsUp = line.IndexOf(downText, StringComparison.OrdinalIgnoreCase) >= 0 ||
+                        line.IndexOf("Down", StringComparison.OrdinalIgnoreCase) >= 0;
+                }
+                bool isIpValue = currentInterfaceHasValue && !currentInterfaceIsUp &&
+                    line.TrimStart().StartsWith("IP:", StringComparison.Ordinal);
+
+                if (length > 0 && isSummaryHeader)
+                {
+                    output.Select(index, length);
+                    output.SelectionColor = Ui.Navy;
+                    output.SelectionBackColor = Ui.ReportHighlight;
+                    output.SelectionFont = headerFont;
+                }
+                else if (length > 0 && currentInterfaceHasValue && !currentInterfaceIsUp)
+                {
+                    output.Select(index, length);
+                    output.SelectionColor = Ui.NetworkText;
+                    if (isSectionHeader || (line.StartsWith("  ", StringComparison.Ordinal) && !line.StartsWith("    ", StringComparison.Ordinal)))
+                        output.SelectionFont = headerFont;
+                }
+                else if (length > 0 && currentInterfaceHasValue && currentInterfaceIsUp)
+                {
+                    output.Select(index, length);
+                    output.SelectionColor = SystemColors.WindowText;
+                    output.SelectionBackColor = output.BackColor;
+                    output.SelectionFont = output.Font;
+                }
+                // This runs after the colour branches above, so an IP line keeps their background
+                // but takes the IP colour and bold font.
+                if (length > 0 && isIpValue)
+                {
+                    output.Select(index, length);
+                    output.SelectionColor = Ui.IpAddressText;
+                    output.SelectionFont = headerFont;
+                }
+                // A low-disk warning takes precedence over the result-line styling, even when the
+                // same line also contains a ping marker.
+                if (length > 0 && isLowDiskSpace)
+                {
+                    output.Select(index, length);
+                    output.SelectionColor = Ui.WarningText;
+                    output.SelectionBackColor = Ui.WarningBackground;
+                    output.SelectionFont = headerFont;
+                }
+                else if (length > 0 && isResultHeader)
+                {
+                    output.Select(index, length);
+                    if (isPingOk) { output.SelectionColor = Ui.SuccessText; output.SelectionBackColor = Ui.SuccessBackground; }
+                    else if (isPingNo) { output.SelectionColor = Ui.WarningText; output.SelectionBackColor = Ui.WarningBackground; }
+                    else output.SelectionColor = Ui.Navy;
+                    output.SelectionFont = headerFont;
+                }
+
+
+                if (nextLine < 0) break;
+                index = nextLine + 1;
+            }
+            }
+            }
+            finally
+            {
+                // The saved selection is clamped to the current text length, so Select always gets
+                // a span inside the text.
+                int safeStart = Math.Min(selectionStart, output.TextLength);
+                int safeLength = Math.Min(selectionLength, output.TextLength - safeStart);
+                output.Select(safeStart, safeLength);
+                output.ResumeLayout();
+            }
+        }
+    }
+}

@@ -122,6 +122,17 @@ namespace PelmeVia.Tools
         public List<DomainAccountInfo> Matches { get; private set; }
     }
 
+    /// <summary>
+    /// The account lists the domain tab offers; DomainAccountService.BuildIssueFilter turns each into
+    /// an LDAP clause.
+    /// </summary>
+    enum DomainIssueFilter { Locked, Disabled, AccountExpired, PasswordExpired, Inactive, PasswordNeverExpires }
+
+    /// <summary>
+    /// The changes admin mode can make to a domain account.
+    /// </summary>
+    enum DomainAdminAction { Unlock, Enable, Disable, RequirePasswordChange, ResetPassword }
+
     sealed class DomainConnectionInfo
     {
         public string Controller { get; set; }

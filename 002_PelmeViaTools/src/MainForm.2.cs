@@ -24,7 +24,7 @@ namespace PelmeVia.Tools
             eventLogName.SelectedIndex = 0;
             eventLogName.Width = 150;
             bar.Controls.Add(eventLogName);
-            bar.Controls.Add(Button("Загрузить последние 200", async (s, e) => await RunEventsAsync()));
+            bar.Controls.Add(Button("Загрузить последние 200", async (s, e) => await RefreshEventLogAsync()));
             Label note = LabelFor("Журнал Security не открывается автоматически: для него обычно нужны повышенные права.");
             note.ForeColor = Color.DimGray;
             bar.Controls.Add(note);
@@ -62,7 +62,7 @@ namespace PelmeVia.Tools
         {
             TabPage tab = new TabPage("Локальные пользователи");
             FlowLayoutPanel bar = Bar();
-            bar.Controls.Add(Button("Обновить", async (s, e) => await RefreshLocalAccountsAsync()));
+            bar.Controls.Add(Button("Обновить", async (s, e) => await RefreshLocalAsync()));
             Label readOnly = LabelFor("Только просмотр текущего компьютера. Изменение пользователей в preview отключено.");
             readOnly.ForeColor = Color.DarkRed;
             bar.Controls.Add(readOnly);
@@ -100,7 +100,7 @@ namespace PelmeVia.Tools
             search.Controls.Add(LabelFor("Домен / Base DN:"), 2, 0);
             domainName.Dock = DockStyle.Fill;
             search.Controls.Add(domainName, 3, 0);
-            search.Controls.Add(Button("Проверить", async (s, e) => await CheckDomainUserAsync()), 4, 0);
+            search.Controls.Add(Button("Проверить", async (s, e) => await SearchDomainAccount()), 4, 0);
             search.Controls.Add(Button("Экспорт карточки", (s, e) => ExportDomainAccount()), 5, 0);
             search.Controls.Add(LabelFor("Контроллер домена:"), 0, 1);
             domainController.Dock = DockStyle.Fill;
@@ -130,7 +130,7 @@ namespace PelmeVia.Tools
             search.Controls.Add(domainConnectionStatus, 0, 3);
             // SuppressKeyPress keeps Enter from reaching the single-line text box, so it only
             // triggers the check.
-            domainQuery.KeyDown += async (sender, e) => { if (e.KeyCode == Keys.Enter) { e.SuppressKeyPress = true; await CheckDomainUserAsync(); } };
+            domainQuery.KeyDown += async (sender, e) => { if (e.KeyCode == Keys.Enter) { e.SuppressKeyPress = true; await SearchDomainAccount(); } };
             Panel adminPanel = new Panel
             {
                 Dock = DockStyle.Fill,
@@ -161,26 +161,26 @@ namespace PelmeVia.Tools
             domainAdminMode.Margin = new Padding(3, 6, 8, 0);
             domainAdminMode.CheckedChanged += (s, e) => ChangeDomainAdminMode();
             inventoryBar.Controls.Add(domainAdminMode);
-            ConfigureButton(domainUnlockButton, "Разблокировать", async (s, e) => await ToggleDomainUnlockPreviewAsync());
-            ConfigureButton(domainEnableButton, "Включить", async (s, e) => await ToggleDomainEnablePreviewAsync());
-            ConfigureButton(domainDisableButton, "Отключить", async (s, e) => await ToggleDomainDisablePreviewAsync());
-            ConfigureButton(domainRequirePasswordChangeButton, "Смена пароля при входе", async (s, e) => await RequireDomainPasswordChangePreviewAsync());
-            ConfigureButton(domainResetPasswordButton, "Сбросить пароль", async (s, e) => await ResetDomainPasswordPreviewAsync());
+            ConfigureButton(domainUnlockButton, "Разблокировать", async (s, e) => await ExecuteDomainAdminAction(DomainAdminAction.Unlock));
+            ConfigureButton(domainEnableButton, "Включить", async (s, e) => await ExecuteDomainAdminAction(DomainAdminAction.Enable));
+            ConfigureButton(domainDisableButton, "Отключить", async (s, e) => await ExecuteDomainAdminAction(DomainAdminAction.Disable));
+            ConfigureButton(domainRequirePasswordChangeButton, "Смена пароля при входе", async (s, e) => await ExecuteDomainAdminAction(DomainAdminAction.RequirePasswordChange));
+            ConfigureButton(domainResetPasswordButton, "Сбросить пароль", async (s, e) => await ExecuteDomainAdminAction(DomainAdminAction.ResetPassword));
             inventoryBar.Controls.Add(domainUnlockButton);
             inventoryBar.Controls.Add(domainEnableButton);
             inventoryBar.Controls.Add(domainDisableButton);
             inventoryBar.Controls.Add(domainRequirePasswordChangeButton);
             inventoryBar.Controls.Add(domainResetPasswordButton);
-            actionsBar.Controls.Add(Button("Все пользователи", async (s, e) => await LoadDomainUsersAsync()));
-            actionsBar.Controls.Add(Button("Заблокированные", async (s, e) => await LoadDomainLockedAsync()));
-            actionsBar.Controls.Add(Button("Отключённые", async (s, e) => await LoadDomainDisabledAsync()));
-            actionsBar.Controls.Add(Button("Истёк срок учётной записи", async (s, e) => await LoadDomainAccountExpiredAsync()));
-            actionsBar.Controls.Add(Button("Истёк пароль", async (s, e) => await LoadDomainPasswordExpiredAsync()));
-            actionsBar.Controls.Add(Button("Неактивные", async (s, e) => await LoadDomainInactiveAsync()));
+            actionsBar.Controls.Add(Button("Все пользователи", async (s, e) => await SearchDomainAccounts(null)));
+            actionsBar.Controls.Add(Button("Заблокированные", async (s, e) => await SearchDomainAccounts(DomainIssueFilter.Locked)));
+            actionsBar.Controls.Add(Button("Отключённые", async (s, e) => await SearchDomainAccounts(DomainIssueFilter.Disabled)));
+            actionsBar.Controls.Add(Button("Истёк срок учётной записи", async (s, e) => await SearchDomainAccounts(DomainIssueFilter.AccountExpired)));
+            actionsBar.Controls.Add(Button("Истёк пароль", async (s, e) => await SearchDomainAccounts(DomainIssueFilter.PasswordExpired)));
+            actionsBar.Controls.Add(Button("Неактивные", async (s, e) => await SearchDomainAccounts(DomainIssueFilter.Inactive)));
             actionsBar.Controls.Add(LabelFor("дней:"));
             actionsBar.Controls.Add(domainInactiveDays);
-            actionsBar.Controls.Add(Button("Пароль не истекает", async (s, e) => await LoadDomainNoPasswordExpiryAsync()));
-            actionsBar.Controls.Add(Button("Причины блокировки", async (s, e) => await LoadDomainLockoutSourcesAsync()));
+            actionsBar.Controls.Add(Button("Пароль не истекает", async (s, e) => await SearchDomainAccounts(DomainIssueFilter.PasswordNeverExpires)));
+            actionsBar.Controls.Add(Button("Причины блокировки", async (s, e) => await SearchDomainLockoutEvents()));
             // The Fill action bar goes in before the Top inventory bar, so the inventory bar sits
             // above it.
             adminPanel.Controls.Add(actionsBar);
@@ -222,7 +222,7 @@ namespace PelmeVia.Tools
             domainIssueGrid.SelectionChanged += delegate { UpdateDomainAdminButtons(); };
             domainResultTabs.SelectedIndexChanged += delegate { UpdateDomainAdminButtons(); };
             // A double-click on the header row has a row index of -1 and is ignored.
-            domainIssueGrid.CellDoubleClick += async (sender, e) => { if (e.RowIndex >= 0) await RunDomainUserSearchAsync(GetLocalizedValue(domainIssueGrid.Rows[e.RowIndex], "ДолжностьИспользование", "InUse")); };
+            domainIssueGrid.CellDoubleClick += async (sender, e) => { if (e.RowIndex >= 0) await RunDomainUserSearchAsync(GetLocalizedValue(domainIssueGrid.Rows[e.RowIndex], "Логин", "Logon name")); };
             Panel actionsPanel = new Panel { Dock = DockStyle.Top, Height = 270 };
             search.Dock = DockStyle.Top;
             // The same docking order applies here. The search table takes the top of the 270 px
@@ -234,58 +234,40 @@ namespace PelmeVia.Tools
             return tab;
         }
 
-        private async Task RunNetwork(string operation, Func<string, Task<string>> action)
+        /// <summary>
+        /// Takes the output handle for a new network action; an older action still running loses
+        /// its right to write the final output.
+        /// </summary>
+        private long BeginNetworkDiagnosticAction()
         {
-            // This adapter ignores streamed lines. Only the final report is shown.
-            await RunNetworkStreaming(operation, (host, log) => action(host));
+            return CommandOutput.Begin();
         }
 
-        // Variant that streams diagnostic lines into the output box as they
-        // arrive, so long operations are visible progressively and the UI
-        // stays responsive while waiting.
-        private async Task RunNetworkStreaming(string operation, Func<string, Action<string>, Task<string>> action)
+        private void ShowNetwork(string text, long handle)
         {
-            // Surrounding brackets are stripped, so "[::1]" becomes "::1". The cleaned value is
-            // then written to both editors so the hidden one stays in sync.
-            string host = (networkHostEditorUsesRussian ? networkHost.Text : networkHostManual.Text).Trim().Trim('[', ']');
-            networkHost.Text = networkHostManual.Text = host;
-            if (host.Length == 0)
-            {
-                MessageBox.Show(this, "Укажите целевой хост.", Text, MessageBoxButtons.OK, MessageBoxIcon.Information);
-                return;
-            }
+            if (!CommandOutput.IsCurrent(handle) || IsDisposed) return;
+            networkOutput.Text = text ?? "";
+        }
 
-            SetBusy(operation + "…", true);
-            networkProgressBar.Minimum = 0;
-            // Math.Max keeps the range non-empty when TotalSteps is zero.
-            networkProgressBar.Maximum = Math.Max(1, NetworkCheck.TotalSteps);
-            networkProgressBar.Value = 0;
-            networkProgressBar.Visible = true;
-            networkOutput.Clear();
-            try
+        private static void AppendTimestampedLine(RichTextBox box, string line)
+        {
+            if (box.IsDisposed) return;
+            box.AppendText("[" + DateTime.Now.ToString("HH:mm:ss") + "] " + line + Environment.NewLine);
+            box.ScrollToCaret();
+        }
+
+        /// <summary>
+        /// Appends on the box's own thread and completes once the line is in, so a caller on any
+        /// thread can await it.
+        /// </summary>
+        private static Task AppendTimestampedLineAsync(RichTextBox box, string line)
+        {
+            if (!box.InvokeRequired)
             {
-                // Progress<T> is created on the UI thread, so its callback runs there and may
-                // touch the controls directly.
-                IProgress<string> progress = new Progress<string>(line =>
-                {
-                    networkOutput.AppendText(line + Environment.NewLine);
-                    // The guard stops the increment at TotalSteps. With zero steps the Maximum is
-                    // 1 and the value stays 0, so it never goes past Maximum.
-                    if (networkProgressBar.Value < NetworkCheck.TotalSteps)
-                        networkProgressBar.Value++;
-                });
-                string report = await action(host, progress.Report);
-                networkOutput.AppendText(report + Environment.NewLine);
-                networkOutput.SelectionStart = 0;
-                SplitNetworkReport();
-                Ui.FormatReport(networkOutput);
-                Ui.FormatReport(networkSummaryOutput);
-                // RDP detection is refreshed only for this exact operation label, so renaming the
-                // button text disables the refresh.
-                if (operation == "Проверить RDP") RefreshRdpDetection();
+                AppendTimestampedLine(box, line);
+                return Task.FromResult(true);
             }
-            catch (Exception ex) { Ui.ShowError(this, ex); }
-            finally { networkProgressBar.Visible = false; SetBusy("Готово", false); }
+            return Task.Factory.FromAsync(box.BeginInvoke(new Action<RichTextBox, string>(AppendTimestampedLine), box, line), result => box.EndInvoke(result));
         }
 
         private void UpdateNetworkHostEditor()
@@ -313,59 +295,6 @@ namespace PelmeVia.Tools
             networkHostEditorUsesRussian = russian;
             if (russian) networkHost.BringToFront();
             else networkHostManual.BringToFront();
-        }
-
-        private async Task ShowPublicIp()
-        {
-            SetBusy("Узнаю внешний IP…", true);
-            try
-            {
-                string url = null;
-                string body = null;
-                WebClient client = null;
-                try
-                {
-                    client = new WebClient();
-                    string[] endpoints = new[] { "https://api.ipify.org", "https://ifconfig.me/ip", "https://icanhazip.com" };
-                    // The endpoints are tried in order and the first answer wins. Failures are
-                    // swallowed, so body stays null only if all three fail.
-                    foreach (string candidate in endpoints)
-                    {
-                        try
-                        {
-                            url = candidate;
-                            // The single WebClient is reused only one request at a time, because
-                            // each download is awaited before the next starts.
-                            body = await client.DownloadStringTaskAsync(url);
-                            break;
-                        }
-                        catch
-                        {
-                            // next endpoint
-                        }
-                    }
-                    if (body == null) throw new InvalidOperationException("нет ответа ни от одного сервиса определения IP");
-                }
-                finally
-                {
-                    if (client != null) client.Dispose();
-                }
-                // The trim removes the trailing newline some services add.
-                string ip = body.Trim();
-                if (ip.StartsWith("::ffff:")) ip = ip.Substring(7);
-                string checkedAt = DateTime.Now.ToString("dd.MM.yyyy HH:mm:ss",
-                    System.Globalization.CultureInfo.InvariantCulture);
-                string line = string.Concat("Внешний IP: ", ip, System.Environment.NewLine, "Проверено: ", checkedAt, System.Environment.NewLine).ToString(System.Globalization.CultureInfo.InvariantCulture);
-                networkOutput.Text = line;
-                networkSummaryOutput.Text = line;
-                Ui.FormatReport(networkOutput);
-                Ui.FormatReport(networkSummaryOutput);
-            }
-            catch (Exception ex)
-            {
-                Ui.ShowError(this, ex);
-            }
-            finally { SetBusy("Готово", false); }
         }
 
         private void RefreshSystem()
@@ -446,8 +375,9 @@ namespace PelmeVia.Tools
             string connectivityHeader = "Доступность интернета:";
             string lowDiskWarning = LanguageManager.T("ВНИМАНИЕ: свободно менее 10%");
             string downText = LanguageManager.T("Down");
-            // One bold font is shared by all header lines and disposed once the pass ends.
-            using (Font headerFont = new Font(output.Font, FontStyle.Bold))
+            // One bold font is shared by all header lines. It is not disposed after the pass: a box
+            // that keeps the Font object to draw its text would fail on a disposed one.
+            Font headerFont = new Font(output.Font, FontStyle.Bold);
             {
             while (index < text.Length)
             {

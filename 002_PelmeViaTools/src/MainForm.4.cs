@@ -34,6 +34,70 @@ namespace PelmeVia.Tools
             finally { SetBusy("Готово", false); }
         }
 
+        /// <summary>
+        /// The newest 200 entries of the log, newest first, read backwards from the last entry.
+        /// </summary>
+        internal static DataTable CollectEventLog(string name)
+        {
+            DataTable table = new DataTable();
+            table.Columns.Add("Время", typeof(DateTime));
+            table.Columns.Add("Уровень");
+            table.Columns.Add("Источник");
+            table.Columns.Add("Код", typeof(long));
+            table.Columns.Add("Сообщение");
+            using (System.Diagnostics.EventLog log = new System.Diagnostics.EventLog(name))
+            {
+                for (int index = log.Entries.Count - 1; index >= 0 && table.Rows.Count < 200; index--)
+                {
+                    System.Diagnostics.EventLogEntry entry = log.Entries[index];
+                    // The low 16 bits of InstanceId are the event ID shown by Event Viewer.
+                    table.Rows.Add(entry.TimeGenerated, entry.EntryType.ToString(), entry.Source, entry.InstanceId & 0xFFFFL, entry.Message);
+                }
+            }
+            return table;
+        }
+
+        /// <summary>
+        /// Runs the command for the selected service off the UI thread, asking first when confirm
+        /// is set, then reloads the lists whatever the outcome.
+        /// </summary>
+        private async Task ServiceCommandAsync(Action<string> command, bool confirm)
+        {
+            string name = SelectedServiceName();
+            if (string.IsNullOrWhiteSpace(name)) return;
+            // No is the default button, so Enter does not stop or disable the service.
+            if (confirm && MessageBox.Show(this, LanguageManager.T("Изменить состояние службы?") + "\r\n\r\n" + name, "SolneVel",
+                                           MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2) != DialogResult.Yes)
+                return;
+            SetBusy("Управление службой " + name + "…", true);
+            try { await Task.Factory.StartNew(() => command(name)); }
+            catch (Exception ex) { Ui.ShowError(this, ex); }
+            finally { SetBusy("Готово", false); }
+            RefreshProcessesAndServices();
+        }
+
+        private async Task RunDomainUserSearchAsync(string login)
+        {
+            if (string.IsNullOrWhiteSpace(login)) return;
+            domainQuery.Text = login;
+            await SearchDomainAccount();
+        }
+
+        /// <summary>
+        /// Grid headers follow the interface language, so the cell is found under the Russian,
+        /// English or current header.
+        /// </summary>
+        private static string GetLocalizedValue(DataGridViewRow row, string russianHeader, string englishHeader)
+        {
+            string currentHeader = LanguageManager.T(russianHeader);
+            foreach (DataGridViewCell cell in row.Cells)
+            {
+                string header = cell.OwningColumn.HeaderText;
+                if (header == russianHeader || header == englishHeader || header == currentHeader) return Convert.ToString(cell.Value);
+            }
+            return null;
+        }
+
         private async Task RefreshLocalAsync()
         {
             SetBusy("Чтение локальных пользователей…", true);
@@ -175,7 +239,7 @@ namespace PelmeVia.Tools
             SetBusy("Чтение событий блокировки 4740 на контроллерах домена…", true);
             try
             {
-                DomainLockoutSearchResult result = await Task.Factory.StartNew(() => domainSession.SearchLockoutEvents());
+                DomainLockoutSearchResult result = await Task.Factory.StartNew(() => domainSession.FindLockoutEvents(currentDomainAccount.SamAccountName));
                 domainLockoutGrid.DataSource = new SortableBindingList<DomainLockoutEventInfo>(result.Events);
                 AutoColumns(domainLockoutGrid);
                 domainResultTabs.SelectedIndex = 2;
@@ -272,46 +336,6 @@ namespace PelmeVia.Tools
                 Ui.ShowError(this, new InvalidOperationException(DomainAccountService.DescribeError(ex), ex));
             }
             finally { passwordValue = null; SetBusy(status.Text, false); }
-        }
-
-        private async Task CreateControllerCredentialSession()
-        {
-            try
-            {
-                string controller = domainController.Text.Trim();
-                // Thrown inside the try so a missing controller is reported through the same error
-                // dialog as a failed connection.
-                if (controller.Length == 0)
-                    throw new ArgumentException(LanguageManager.T("Для доменных учётных данных укажите контроллер домена."));
-
-                string bindUsername = domainUsername.Text.Trim();
-                string bindPassword = domainPassword.Text;
-                string requestedDomain = domainName.Text.Trim();
-                SetBusy("Подключение к " + controller + "…", true);
-                DomainConnectionInfo connection = await Task.Factory.StartNew(() =>
-                    DomainAccountService.Connect(controller, requestedDomain, bindUsername, bindPassword));
-                // The bind password is kept in the session for the later searches and admin
-                // actions on this connection.
-                domainSession = new DomainCredentialSession(connection, bindPassword);
-                // The typed domain is replaced by the DNS name the controller reported.
-                domainName.Text = connection.DomainDns;
-                domainPath.Text = connection.DomainPath;
-                // Any account found through the previous connection is dropped, which disables the
-                // admin buttons until a new search succeeds.
-                currentDomainAccount = null;
-                UpdateDomainAdminButtons();
-                status.Text = LanguageManager.T("Подключено к") + " " + connection.Controller + ". " +
-                              LanguageManager.T("Домен:") + " " + connection.DomainDns + ".";
-                domainOverview.Text = LanguageManager.T("Подключено к") + " " + connection.Controller + ".\r\n" +
-                                      LanguageManager.T("Пользователь:") + " " + connection.Username + "\r\n" +
-                                      LanguageManager.T("Домен:") + " " + connection.DomainDns + "\r\n" +
-                                      LanguageManager.T("Область поиска:") + " " + connection.DomainPath;
-            }
-            catch (Exception ex)
-            {
-                Ui.ShowError(this, new InvalidOperationException(DomainAccountService.DescribeError(ex), ex));
-            }
-            finally { SetBusy("Готово", false); }
         }
 
     }

@@ -50,11 +50,11 @@ namespace PelmeVia.Tools
                 // The directory lookup runs on a pool thread. The continuation resumes on the UI
                 // context, so the control updates below are allowed.
                 DomainConnectionInfo info = await System.Threading.Tasks.Task.Factory.StartNew(
-                    () => DomainAccountService.ResolveDescription(
+                    () => DomainAccountService.Connect(
                         controller,
+                        requestedDomain,
                         bindUsername,
-                        bindPassword,
-                        requestedDomain));
+                        bindPassword));
 
                 // The old session is disposed only after the new one resolves, so a failed attempt
                 // leaves it intact.

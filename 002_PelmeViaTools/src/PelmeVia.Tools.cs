@@ -125,43 +125,6 @@ namespace PelmeVia.Tools
             PelmeVia.Licensing.LanguageManager.LanguageChanged -= this.HandleLanguageChanged;
             this.toolTip.Dispose();
         }
-        private async void Ping()
-        {
-            // The count is read here on the UI thread, so the value at click time is used even if
-            // the box changes during the run.
-            int count = (int)this.pingCount.Value;
-            await this.RunNetworkStreaming("Ping × " + count, (string host, Action<string> progress) => NetworkDiagnostics.PingHost(host, count, progress)).ConfigureAwait(true);
-        }
-        private async void Tcp()
-        {
-            await this.RunNetwork("TCP", (string host) => NetworkDiagnostics.CheckTcp(host, (int)this.networkPort.Value)).ConfigureAwait(true);
-        }
-        private async void Dns()
-        {
-            await this.RunNetwork("DNS", NetworkDiagnostics.ResolveDns).ConfigureAwait(true);
-        }
-        private async void Whois()
-        {
-            await this.RunNetwork("WHOIS", NetworkDiagnostics.Whois).ConfigureAwait(true);
-        }
-        private async void Trace()
-        {
-            await this.RunNetworkStreaming("Трассировка", (host, progress) => NetworkDiagnostics.TraceRoute(host, progress));
-        }
-        private async void PublicIp()
-        {
-            await this.ShowPublicIp().ConfigureAwait(true);
-        }
-        private async void PingKeyDown(object sender, KeyEventArgs e)
-        {
-            if (e.KeyCode == Keys.Return)
-            {
-                // This stops the Enter key from also reaching the text box.
-                e.SuppressKeyPress = true;
-                int count = (int)this.pingCount.Value;
-                await this.RunNetworkStreaming("Ping × " + count, (string host, Action<string> progress) => NetworkDiagnostics.PingHost(host, count, progress)).ConfigureAwait(true);
-            }
-        }
         private async void LanScan()
         {
             await this.StartLanScan().ConfigureAwait(true);
@@ -321,7 +284,7 @@ namespace PelmeVia.Tools
         }
         private async void RestartService()
         {
-            await this.ChangeServiceState("start").ConfigureAwait(true);
+            await this.ServiceCommandAsync(name => ServiceManagementService.ChangeState(name, "start"), false).ConfigureAwait(true);
         }
     }
 }

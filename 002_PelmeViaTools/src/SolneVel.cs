@@ -149,9 +149,9 @@ namespace PelmeVia.Tools
                             var data = Convert.ToString(item.GetValue("Data", null, RegistryValueOptions.DoNotExpandEnvironmentNames));
                             var source = Convert.ToString(item.GetValue("Source"));
                             if (string.IsNullOrWhiteSpace(source)) source = "Registry (резерв SolneVel)";
-                            // Backups are keyed by hive, view and backup id. A backup seen through
-                            // both views appears twice in the raw reads but is added only once.
-                            var key = "disabled|" + hive + "|" + view + "|" + id;
+                            // Backups are keyed by hive and backup id. A backup seen through both
+                            // views appears twice in the raw reads but is added only once.
+                            var key = "disabled|" + hive + "|" + id;
                             if (seen.Add(key))
                                 entries.Add(new StartupEntry {
                                     IsEnabled = false, Source = source, Scope = scope, Name = originalName, Command = data,

@@ -351,7 +351,7 @@ namespace PelmeVia.Licensing {
                 && ServicePointManager.SecurityProtocol != SecurityProtocolType.Tls12;
         }
 
-        private bool ValidateCertificate(object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors errors) {
+        private bool ValidateCertificate(object sender, System.Security.Cryptography.X509Certificates.X509Certificate certificate, X509Chain chain, SslPolicyErrors errors) {
             if (certificate == null) return false;
             // With no pin, ordinary Windows chain and name validation decides. With a pin, only
             // the SHA-256 of the leaf certificate's DER bytes is compared and policy errors are

@@ -131,7 +131,6 @@ namespace PelmeVia.Tools
                     }
                     report.AppendLine(answer.TrimEnd()).AppendLine();
                     server = ReferralOf(answer);
-                    if (string.Equals(server, rootServer, StringComparison.OrdinalIgnoreCase)) server = null;
                 }
                 return report.ToString();
             }

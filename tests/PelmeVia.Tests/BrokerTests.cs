@@ -60,7 +60,7 @@ namespace PelmeVia.Tests
         [Fact]
         public void ConnectFirstPicksTheWorkingRouteAndReportsEveryFailure()
         {
-            int closed = ClosedPort();
+            int closed = NetworkServiceTests.FreePort();
             using (var broker = StartBroker(2))
             {
                 var working = new RemoteBrokerRoute("127.0.0.1", broker.Port, broker.Fingerprint, "broker", 100);
@@ -93,15 +93,6 @@ namespace PelmeVia.Tests
             var parts = new List<string>();
             for (int i = 0; i < hex.Length; i += 2) parts.Add(hex.Substring(i, 2));
             return string.Join(":", parts);
-        }
-
-        private static int ClosedPort()
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            return port;
         }
     }
 }

@@ -101,7 +101,10 @@ namespace PelmeVia.Tests
             await Assert.ThrowsAsync<InvalidOperationException>(() => ExternalIpService.GetExternalIpDiagnosticTextAsync(new[] { "http://127.0.0.1:" + closed + "/" }));
         }
 
-        private static int FreePort()
+        /// <summary>
+        /// A loopback port nothing listens on once this returns.
+        /// </summary>
+        internal static int FreePort()
         {
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();

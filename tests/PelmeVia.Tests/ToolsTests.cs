@@ -251,6 +251,32 @@ namespace PelmeVia.Tests
         }
 
         [Fact]
+        public void WindowPlacementIsRestoredUnderItsKey()
+        {
+            string key = "Test" + Guid.NewGuid().ToString("N");
+            try
+            {
+                using (var form = new System.Windows.Forms.Form { StartPosition = System.Windows.Forms.FormStartPosition.Manual, Bounds = new Rectangle(40, 50, 420, 310) })
+                {
+                    WindowPlacementStore.Attach(form, key);
+                    form.Show();
+                    form.Bounds = new Rectangle(60, 70, 430, 320);
+                    form.Close();
+                }
+                using (var form = new System.Windows.Forms.Form())
+                {
+                    WindowPlacementStore.Attach(form, key);
+                    Assert.Equal(System.Windows.Forms.FormStartPosition.Manual, form.StartPosition);
+                    Assert.Equal(new Rectangle(60, 70, 430, 320), form.Bounds);
+                }
+            }
+            finally
+            {
+                File.Delete(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PelmeVia", "window." + key + ".txt"));
+            }
+        }
+
+        [Fact]
         public void LanguageSwitchesBetweenRussianEnglishAndSpanish()
         {
             string saved = LanguageManager.CurrentCode;

@@ -21,10 +21,13 @@ namespace PelmeVia.Tools
         private async Task RefreshEventLogAsync()
         {
             string name = Convert.ToString(eventLogName.SelectedItem);
+            // The items are translated with the interface ("System" shows as "Система"), so the log
+            // itself is picked by position, in the order CreateEventsTab adds them.
+            string log = eventLogName.SelectedIndex == 1 ? "Application" : "System";
             SetBusy("Чтение журнала " + name + "…", true);
             try
             {
-                DataTable table = await Task.Factory.StartNew(() => CollectEventLog(name));
+                DataTable table = await Task.Factory.StartNew(() => CollectEventLog(log));
                 eventGrid.DataSource = table;
                 AutoColumns(eventGrid);
                 if (eventGrid.Columns.Contains("Сообщение"))

@@ -45,6 +45,7 @@ namespace PelmeVia.Tools
             ConfigureButton(startupDisableButton, "Отключить", (s, e) => ChangeStartupState(false));
             bar.Controls.Add(startupEnableButton);
             bar.Controls.Add(startupDisableButton);
+            bar.Controls.Add(Button("Shell:Startup", (s, e) => OpenStartupFolder()));
             Label note = LabelFor("Управление обратимо: отключённые записи сохраняются в резерве SolneVel.");
             note.ForeColor = Color.DimGray;
             bar.Controls.Add(note);

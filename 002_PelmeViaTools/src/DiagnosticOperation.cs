@@ -158,7 +158,7 @@ namespace PelmeVia.Tools
                 foreach (string line in (answer ?? "").Split('\n'))
                 {
                     string trimmed = line.Trim();
-                    if (trimmed.StartsWith("refer:", StringComparison.OrdinalIgnoreCase) || trimmed.StartsWith("whois:", StringComparison.OrdinalIgnoreCase))
+                    if (trimmed.StartsWith("refer:", StringComparison.OrdinalIgnoreCase))
                     {
                         string value = trimmed.Substring(6).Trim();
                         if (value.Length > 0) return value;

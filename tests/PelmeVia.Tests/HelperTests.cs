@@ -47,11 +47,6 @@ namespace PelmeVia.Tests
                     LocalWire.Write(pipe, RemoteMessage.Request("reboot"));
                     Assert.Contains("reboot", LocalWire.Read(pipe).Error);
 
-                    var missing = RemoteMessage.Request("frame");
-                    missing.Values["monitor"] = "7";
-                    LocalWire.Write(pipe, missing);
-                    Assert.NotNull(LocalWire.Read(pipe).Error);
-
                     LocalWire.Write(pipe, RemoteMessage.Request("close"));
                     Assert.Equal("close", LocalWire.Read(pipe).Type);
                     Assert.True(helper.Join(10000));

@@ -63,7 +63,7 @@ namespace PelmeVia.Tools
         /// they are shown and closed on this thread, which runs the message loop until the session
         /// ends.
         /// </summary>
-        internal static void Serve(Stream stream, string sessionId)
+        private static void Serve(Stream stream, string sessionId)
         {
             using (Control ui = new Control())
             using (ApplicationContext context = new ApplicationContext())

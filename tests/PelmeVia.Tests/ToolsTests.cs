@@ -16,7 +16,7 @@ using PelmeVia.Remote.Protocol;
 using PelmeVia.Tools;
 using Xunit;
 
-// Several tests switch the process-wide language or run a message loop, so they run one at a time.
+// Several tests switch the process-wide language or environment, so they run one at a time.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace PelmeVia.Tests

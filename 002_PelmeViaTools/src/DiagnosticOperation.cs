@@ -41,7 +41,7 @@ namespace PelmeVia.Tools
                             if (reply.Status == IPStatus.Success)
                             {
                                 times.Add(reply.RoundtripTime);
-                                line = "[OK] " + reply.Address + ": " + reply.RoundtripTime + " ms" + (reply.Options != null ? ", TTL " + reply.Options.Ttl : "");
+                                line = "[OK] " + reply.Address + ": " + reply.RoundtripTime + " мс" + (reply.Options != null ? ", TTL " + reply.Options.Ttl : "");
                             }
                             else line = "[НЕТ] " + reply.Status;
                         }
@@ -52,8 +52,8 @@ namespace PelmeVia.Tools
                     }
                 }
                 report.AppendLine();
-                report.Append(count + " / " + times.Count + " (" + (count - times.Count) * 100 / count + "% loss)");
-                if (times.Count > 0) report.Append(", min/avg/max " + times.Min() + "/" + (long)times.Average() + "/" + times.Max() + " ms");
+                report.Append(count + " / " + times.Count + " (потери " + (count - times.Count) * 100 / count + "%)");
+                if (times.Count > 0) report.Append(", мин/сред/макс " + times.Min() + "/" + (long)times.Average() + "/" + times.Max() + " мс");
                 return report.AppendLine().ToString();
             }
 
@@ -68,9 +68,9 @@ namespace PelmeVia.Tools
                     try
                     {
                         Task connect = client.ConnectAsync(host, port);
-                        if (await Task.WhenAny(connect, Task.Delay(5000)) != connect) throw new TimeoutException("no answer in 5 s");
+                        if (await Task.WhenAny(connect, Task.Delay(5000)) != connect) throw new TimeoutException("нет ответа за 5 с");
                         await connect;
-                        line = "[OK] TCP " + host + ":" + port + " — " + clock.ElapsedMilliseconds + " ms";
+                        line = "[OK] TCP " + host + ":" + port + " — " + clock.ElapsedMilliseconds + " мс";
                     }
                     catch (Exception ex) { line = "[НЕТ] TCP " + host + ":" + port + " — " + Innermost(ex).Message; }
                 }
@@ -140,7 +140,7 @@ namespace PelmeVia.Tools
                 using (TcpClient client = new TcpClient())
                 {
                     Task connect = client.ConnectAsync(server, port);
-                    if (await Task.WhenAny(connect, Task.Delay(10000)) != connect) throw new TimeoutException(server + ": no answer in 10 s");
+                    if (await Task.WhenAny(connect, Task.Delay(10000)) != connect) throw new TimeoutException(server + ": нет ответа за 10 с");
                     await connect;
                     client.ReceiveTimeout = 10000;
                     using (NetworkStream stream = client.GetStream())
@@ -175,7 +175,7 @@ namespace PelmeVia.Tools
                 TracerouteResult result = new TracerouteResult();
                 host = CleanHost(host);
                 if (host.Length == 0) { result.GridText = HostPrompt; return result; }
-                StringBuilder grid = new StringBuilder("Traceroute " + host + Environment.NewLine);
+                StringBuilder grid = new StringBuilder("Трассировка " + host + Environment.NewLine);
                 using (Ping ping = new Ping())
                 {
                     for (int ttl = 1; ttl <= 30; ttl++)
@@ -188,7 +188,7 @@ namespace PelmeVia.Tools
                             PingReply reply = await ping.SendPingAsync(host, 2000, new byte[32], new PingOptions(ttl, true));
                             done = reply.Status == IPStatus.Success;
                             row = reply.Status == IPStatus.Success || reply.Status == IPStatus.TtlExpired
-                                ? "[OK] " + ttl.ToString().PadLeft(2) + "  " + reply.Address + "  " + clock.ElapsedMilliseconds + " ms"
+                                ? "[OK] " + ttl.ToString().PadLeft(2) + "  " + reply.Address + "  " + clock.ElapsedMilliseconds + " мс"
                                 : "[НЕТ] " + ttl.ToString().PadLeft(2) + "  *  " + reply.Status;
                         }
                         catch (Exception ex)

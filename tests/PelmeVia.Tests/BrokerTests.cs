@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using PelmeVia.Remote.Protocol;
 using PelmeVia.Stubs;
 using Xunit;

@@ -8,7 +8,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Win32;
 using PelmeVia.Licensing;
@@ -56,6 +55,7 @@ namespace PelmeVia.Tests
             var lines = new List<string>();
             string ping = await DiagnosticOperation.Network.PingAsync("127.0.0.1", 1, lines.Add);
             Assert.StartsWith("[OK] 127.0.0.1", Assert.Single(lines));
+            Assert.Contains("1 / 1 (потери 0%), мин/сред/макс ", ping);
             Assert.Equal("успешно", ResultClassifier.Classify(ping));
 
             var listener = new TcpListener(IPAddress.Loopback, 0);
@@ -68,6 +68,7 @@ namespace PelmeVia.Tests
             Assert.Contains("[OK] A 127.0.0.1", await DiagnosticOperation.Network.DnsAsync("localhost"));
             TracerouteResult route = await DiagnosticOperation.Network.TracerouteAsync("[127.0.0.1]", null);
             Assert.StartsWith("[OK]  1  127.0.0.1", Assert.Single(route.Rows));
+            Assert.StartsWith("Трассировка 127.0.0.1", route.GridText);
             Assert.Equal("Укажите целевой хост.", await DiagnosticOperation.Network.DnsAsync("  "));
         }
 
@@ -133,17 +134,26 @@ namespace PelmeVia.Tests
         public void EventLogReadsNewestEntriesWithMessages()
         {
             string store = Path.Combine(Path.GetTempPath(), "pelmevia-events-" + Guid.NewGuid().ToString("N"));
+            string previous = Environment.GetEnvironmentVariable("MONO_EVENTLOG_TYPE");
             Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + store);
-            if (!EventLog.SourceExists("PelmeViaTests")) EventLog.CreateEventSource("PelmeViaTests", "Application");
-            EventLog.WriteEntry("PelmeViaTests", "first", EventLogEntryType.Information, 1);
-            EventLog.WriteEntry("PelmeViaTests", "second", EventLogEntryType.Warning, 2);
+            try
+            {
+                if (!EventLog.SourceExists("PelmeViaTests")) EventLog.CreateEventSource("PelmeViaTests", "Application");
+                EventLog.WriteEntry("PelmeViaTests", "first", EventLogEntryType.Information, 1);
+                EventLog.WriteEntry("PelmeViaTests", "second", EventLogEntryType.Warning, 2);
 
-            DataTable table = MainForm.CollectEventLog("Application");
+                DataTable table = MainForm.CollectEventLog("Application");
 
-            Assert.Equal("second", table.Rows[0]["Сообщение"]);
-            Assert.Equal("Warning", table.Rows[0]["Уровень"]);
-            Assert.Equal(2L, table.Rows[0]["Код"]);
-            Assert.Equal("first", table.Rows[1]["Сообщение"]);
+                Assert.Equal("second", table.Rows[0]["Сообщение"]);
+                Assert.Equal("Warning", table.Rows[0]["Уровень"]);
+                Assert.Equal(2L, table.Rows[0]["Код"]);
+                Assert.Equal("first", table.Rows[1]["Сообщение"]);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", previous);
+                if (Directory.Exists(store)) Directory.Delete(store, true);
+            }
         }
 
         [Fact]
@@ -194,15 +204,25 @@ namespace PelmeVia.Tests
         [Fact]
         public void AuditLogKeepsOneLinePerAction()
         {
-            DomainAuditLog.EnsureWritable();
-            string target = "user" + Guid.NewGuid().ToString("N");
-            DomainAuditLog.Append("EXAMPLE\\admin", "dc1", "Разблокировать учётную запись", target, false, "denied\r\nby\tpolicy");
-            string line = File.ReadAllLines(DomainAuditLog.LogPath()).Last();
-            string[] fields = line.Split('\t');
-            Assert.Equal(8, fields.Length);
-            Assert.Equal(target, fields[5]);
-            Assert.Equal("ОШИБКА", fields[6]);
-            Assert.Equal("denied  by policy", fields[7]);
+            string path = DomainAuditLog.LogPath();
+            byte[] saved = File.Exists(path) ? File.ReadAllBytes(path) : null;
+            try
+            {
+                DomainAuditLog.EnsureWritable();
+                string target = "user" + Guid.NewGuid().ToString("N");
+                DomainAuditLog.Append("EXAMPLE\\admin", "dc1", "Разблокировать учётную запись", target, false, "denied\r\nby\tpolicy");
+                string line = File.ReadAllLines(path).Last();
+                string[] fields = line.Split('\t');
+                Assert.Equal(8, fields.Length);
+                Assert.Equal(target, fields[5]);
+                Assert.Equal("ОШИБКА", fields[6]);
+                Assert.Equal("denied  by policy", fields[7]);
+            }
+            finally
+            {
+                if (saved != null) File.WriteAllBytes(path, saved);
+                else File.Delete(path);
+            }
         }
 
         [Fact]
@@ -280,6 +300,8 @@ namespace PelmeVia.Tests
         public void LanguageSwitchesBetweenRussianEnglishAndSpanish()
         {
             string saved = LanguageManager.CurrentCode;
+            string file = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PelmeVia", "language.txt");
+            byte[] savedFile = File.Exists(file) ? File.ReadAllBytes(file) : null;
             int changes = 0;
             EventHandler counter = (sender, e) => changes++;
             LanguageManager.LanguageChanged += counter;
@@ -301,6 +323,8 @@ namespace PelmeVia.Tests
             {
                 LanguageManager.LanguageChanged -= counter;
                 LanguageManager.SetLanguage(saved);
+                if (savedFile != null) File.WriteAllBytes(file, savedFile);
+                else File.Delete(file);
             }
         }
     }

@@ -132,9 +132,11 @@ namespace PelmeVia.Remote.Protocol
         public void Dispose()
         {
             this.disposed = true;
-            Clear(this.sendKey);
-            Clear(this.receiveKey);
             try { this.stream.Dispose(); } catch { }
+            // Each key is cleared under its lock, so a Send or Receive already past its disposed
+            // check finishes with the whole key; closing the stream first ends one blocked on I/O.
+            lock (this.sendSync) { Clear(this.sendKey); }
+            lock (this.receiveSync) { Clear(this.receiveKey); }
         }
 
         private void ThrowIfDisposed()

@@ -4,6 +4,8 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
 using PelmeVia.Remote.Protocol;
 using Xunit;
 
@@ -89,6 +91,36 @@ namespace PelmeVia.Tests
             Assert.Throws<UnauthorizedAccessException>(() => endpoint.Receive());
             // A role other than admin or endpoint is refused.
             Assert.Throws<ArgumentException>(() => new RemoteSecureChannel(new MemoryStream(), secret, "viewer"));
+        }
+
+        [Fact]
+        public void DisposeWaitsForTheSendUnderWay()
+        {
+            using (var wire = new HeldWriteStream())
+            {
+                var admin = new RemoteSecureChannel(wire, RemoteKeyDerivation.NewSessionSecret(), "admin");
+                var sending = Task.Run(() => admin.Send(RemoteMessage.Request("ping")));
+                Assert.True(wire.Writing.Wait(5000));
+                var disposing = Task.Run(() => admin.Dispose());
+                // The send key is cleared only once the frame in progress has left the lock.
+                Assert.False(disposing.Wait(300));
+                wire.Release.Set();
+                Assert.True(disposing.Wait(5000));
+                Assert.ThrowsAny<Exception>(() => sending.GetAwaiter().GetResult());
+            }
+        }
+
+        /// <summary>Holds the first write until the test releases it.</summary>
+        private sealed class HeldWriteStream : MemoryStream
+        {
+            public readonly ManualResetEventSlim Writing = new ManualResetEventSlim();
+            public readonly ManualResetEventSlim Release = new ManualResetEventSlim();
+
+            public override void Write(byte[] buffer, int offset, int count)
+            {
+                if (!Writing.IsSet) { Writing.Set(); Release.Wait(5000); }
+                base.Write(buffer, offset, count);
+            }
         }
 
         [Fact]

@@ -94,7 +94,7 @@ namespace PelmeVia.Tests
         }
 
         [Fact]
-        public void DisposeWaitsForTheSendUnderWay()
+        public async Task DisposeWaitsForTheSendUnderWay()
         {
             using (var wire = new HeldWriteStream())
             {
@@ -103,10 +103,10 @@ namespace PelmeVia.Tests
                 Assert.True(wire.Writing.Wait(5000));
                 var disposing = Task.Run(() => admin.Dispose());
                 // The send key is cleared only once the frame in progress has left the lock.
-                Assert.False(disposing.Wait(300));
+                Assert.NotSame(disposing, await Task.WhenAny(disposing, Task.Delay(300)));
                 wire.Release.Set();
-                Assert.True(disposing.Wait(5000));
-                Assert.ThrowsAny<Exception>(() => sending.GetAwaiter().GetResult());
+                Assert.Same(disposing, await Task.WhenAny(disposing, Task.Delay(5000)));
+                await Assert.ThrowsAnyAsync<Exception>(() => sending);
             }
         }
 

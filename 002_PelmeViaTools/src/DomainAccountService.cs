@@ -280,13 +280,23 @@ namespace PelmeVia.Tools
                 {
                     searcher.PropertiesToLoad.Add("msDS-User-Account-Control-Computed");
                     searcher.PropertiesToLoad.Add("msDS-UserPasswordExpiryTimeComputed");
-                    searcher.PropertiesToLoad.Add("tokenGroups");
                 }
 
                 using (SearchResultCollection results = searcher.FindAll())
                 {
                     foreach (SearchResult row in results)
-                        result.Matches.Add(BuildAccount(row));
+                    {
+                        if (!includeComputedProperties) { result.Matches.Add(BuildAccount(row)); continue; }
+                        // tokenGroups is built only for a base-scope search, so each match is read
+                        // once more on its own with it.
+                        using (DirectoryEntry account = CreateDirectoryEntry(row.Path, username, password))
+                        using (DirectorySearcher single = new DirectorySearcher(account) { SearchScope = SearchScope.Base })
+                        {
+                            foreach (string property in searcher.PropertiesToLoad) single.PropertiesToLoad.Add(property);
+                            single.PropertiesToLoad.Add("tokenGroups");
+                            result.Matches.Add(BuildAccount(single.FindOne()));
+                        }
+                    }
                 }
             }
 
@@ -495,10 +505,10 @@ namespace PelmeVia.Tools
             if (!replacements.Any(value => string.Equals(value, samAccountName, StringComparison.OrdinalIgnoreCase)))
                 return null;
 
-            // The caller comes from the last string and the subject from the second. A missing or
-            // blank value becomes "нет данных".
-            string caller = replacements.Length == 0 ? "нет данных" : replacements[replacements.Length - 1];
-            string subject = replacements.Length > 1 ? replacements[1] : "нет данных";
+            // Event 4740 keeps the caller computer in the second string and the subject's account
+            // name in the fifth. A missing or blank value becomes "нет данных".
+            string caller = replacements.Length > 1 ? replacements[1] : "нет данных";
+            string subject = replacements.Length > 4 ? replacements[4] : "нет данных";
             return new DomainLockoutEventInfo
             {
                 OccurredAt = time,
@@ -536,16 +546,19 @@ namespace PelmeVia.Tools
                 throw new Win32Exception(Marshal.GetLastWin32Error(),
                     "Не удалось применить доменные учётные данные для чтения журналов контроллеров.");
             WindowsImpersonationContext context = null;
+            WindowsIdentity identity = null;
             try
             {
-                // Undo and CloseHandle sit in finally, so the identity is restored and the token
-                // released even when the action throws.
-                context = new WindowsIdentity(token).Impersonate();
+                // Undo, Dispose and CloseHandle sit in finally, so the identity is restored and
+                // both token handles released even when the action throws.
+                identity = new WindowsIdentity(token);
+                context = identity.Impersonate();
                 return action();
             }
             finally
             {
                 if (context != null) context.Undo();
+                if (identity != null) identity.Dispose();
                 CloseHandle(token);
             }
         }
@@ -763,9 +776,11 @@ namespace PelmeVia.Tools
             int uac = Number(result, "userAccountControl");
             int computedUac = Number(result, "msDS-User-Account-Control-Computed");
             bool disabled = (uac & AccountDisabled) != 0;
-            // Locked means computed bit 0x10 or lockoutTime above 0. Without computed attributes,
-            // only lockoutTime counts and passwordExpired stays false.
-            bool locked = (computedUac & Lockout) != 0 || LongNumber(result, "lockoutTime") > 0;
+            // Locked means computed bit 0x10, which clears once the lockout duration has passed.
+            // Without computed attributes, only lockoutTime counts and passwordExpired stays false.
+            bool locked = Raw(result, "msDS-User-Account-Control-Computed") != null
+                ? (computedUac & Lockout) != 0
+                : LongNumber(result, "lockoutTime") > 0;
             bool passwordExpired = (computedUac & PasswordExpired) != 0;
             bool passwordNeverExpires = (uac & PasswordNeverExpires) != 0;
             DateTime? expires = ValueTools.FromFileTime(Raw(result, "accountExpires"));
@@ -859,10 +874,11 @@ namespace PelmeVia.Tools
                 catch { /* SID may be from another forest/SID History and not resolvable. */ }
             }
 
-            // primaryGroupID holds the primary group; it is handled separately.
-            AddPrimaryGroup(info, sid, Number(result, "primaryGroupID"));
+            // Without tokenGroups the direct groups stand in, before the primary group is added.
             if (info.EffectiveGroups.Count == 0)
                 info.EffectiveGroups.AddRange(info.DirectGroups);
+            // primaryGroupID holds the primary group; it is handled separately.
+            AddPrimaryGroup(info, sid, Number(result, "primaryGroupID"));
             info.EffectiveGroups.Sort(StringComparer.CurrentCultureIgnoreCase);
 
             if (info.EffectiveGroups.Any(IsPrivileged))

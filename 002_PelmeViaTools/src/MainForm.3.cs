@@ -551,8 +551,8 @@ namespace PelmeVia.Tools {
                     if (stream == null) {
                         return null;
                     }
-                    using (System.Drawing.Bitmap source = new System.Drawing.Bitmap(
-                            System.Drawing.Image.FromStream(stream))) {
+                    using (System.Drawing.Image loaded = System.Drawing.Image.FromStream(stream))
+                    using (System.Drawing.Bitmap source = new System.Drawing.Bitmap(loaded)) {
                         int left = source.Width;
                         int top = source.Height;
                         int right = -1;

@@ -306,6 +306,7 @@ namespace PelmeVia.Tools
             // the await.
             DomainCredentialSession session = domainSession;
             DomainConnectionInfo connection = session.Connection;
+            bool performed = false;
 
             try
             {
@@ -318,9 +319,10 @@ namespace PelmeVia.Tools
                 // block sets to null.
                 string password = passwordValue;
                 await Task.Factory.StartNew(() => session.PerformAdminAction(targetDistinguishedName, action, password, requirePasswordChange));
+                performed = true;
+                status.Text = actionText + ": " + LanguageManager.T("выполнено");
                 DomainAuditLog.Append(connection.Username, connection.Controller, actionText,
                     targetName + " | " + targetDistinguishedName, true, "Выполнено");
-                status.Text = actionText + ": " + LanguageManager.T("выполнено");
                 // Refreshes whichever view was active: the list tab reruns the last filter,
                 // otherwise the single account is searched again.
                 if (domainResultTabs.SelectedIndex == 1) await SearchDomainAccounts(currentDomainListFilter);
@@ -329,8 +331,10 @@ namespace PelmeVia.Tools
             catch (Exception ex)
             {
                 // Writing the failure entry is wrapped separately so that an audit log error
-                // cannot replace the original exception shown to the user.
-                try
+                // cannot replace the original exception shown to the user. An action the
+                // controller already performed is not recorded as failed; the status says it was
+                // done and the error shows why its entry was not written.
+                if (!performed) try
                 {
                     DomainAuditLog.Append(connection.Username, connection.Controller, actionText,
                         targetName + " | " + targetDistinguishedName, false, ex.Message);

@@ -59,7 +59,7 @@ async line=>
     // Ping progress is mirrored to both boxes in the same way as the TCP branch above.
     await AppendTimestampedLineAsync(networkOutput,line);
     await AppendTimestampedLineAsync(systemNetworkOutput,line);
-});else if(networkHostManual.Visible){var handle=BeginNetworkDiagnosticAction();ShowNetwork(await DiagnosticOperation.Network.DnsAsync(networkHostManual.Text),handle);}else if(networkHost.Focused){var handle=BeginNetworkDiagnosticAction();ShowNetwork(await DiagnosticOperation.Network.DnsAsync(networkHost.Text),handle);}};networkHost.KeyDown+=runOnEnter;networkHostManual.KeyDown+=runOnEnter;page.Controls.Add(networkOutput);page.Controls.Add(buttons);networkOutput.Dock=DockStyle.Fill;return page;}
+});else if(networkHostManual.Visible){var handle=BeginNetworkDiagnosticAction();ShowNetwork(await DiagnosticOperation.Network.DnsAsync(networkHostManual.Text),handle);}else if(networkHost.Focused){var handle=BeginNetworkDiagnosticAction();ShowNetwork(await DiagnosticOperation.Network.DnsAsync(networkHost.Text),handle);}};networkHost.KeyDown+=runOnEnter;networkHostManual.KeyDown+=runOnEnter;networkPort.KeyDown+=runOnEnter;pingCount.KeyDown+=runOnEnter;page.Controls.Add(networkOutput);page.Controls.Add(buttons);networkOutput.Dock=DockStyle.Fill;return page;}
 /// <summary>
 /// Inside the top panel, the Bottom note is added before the Top action bar, and the grid is added
 /// before the panel, following the dock order noted on the constructor.

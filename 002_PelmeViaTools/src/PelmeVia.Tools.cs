@@ -161,13 +161,13 @@ namespace PelmeVia.Tools
             BindingList<LanDeviceInfo> liveDevices = new BindingList<LanDeviceInfo>();
             this.lanDeviceGrid.DataSource = liveDevices;
             AutoColumns(this.lanDeviceGrid);
-            if (this.lanDeviceGrid.Columns.Contains("Имя устройства"))
+            if (this.lanDeviceGrid.Columns.Contains("HostName"))
             {
-                this.lanDeviceGrid.Columns["Имя устройства"].FillWeight = 180;
+                this.lanDeviceGrid.Columns["HostName"].FillWeight = 180;
             }
-            if (this.lanDeviceGrid.Columns.Contains("Источник имени"))
+            if (this.lanDeviceGrid.Columns.Contains("NameSource"))
             {
-                this.lanDeviceGrid.Columns["Источник имени"].FillWeight = 90;
+                this.lanDeviceGrid.Columns["NameSource"].FillWeight = 90;
             }
             this.lanScanStatus.Text = "Подготовка…";
             this.SetBusy("Сканирование локальной сети…", true);
@@ -244,13 +244,13 @@ namespace PelmeVia.Tools
                 // regenerates the columns, so the widths and weights are applied again.
                 this.lanDeviceGrid.DataSource = new SortableBindingList<LanDeviceInfo>(results);
                 AutoColumns(this.lanDeviceGrid);
-                if (this.lanDeviceGrid.Columns.Contains("Имя устройства"))
+                if (this.lanDeviceGrid.Columns.Contains("HostName"))
                 {
-                    this.lanDeviceGrid.Columns["Имя устройства"].FillWeight = 180;
+                    this.lanDeviceGrid.Columns["HostName"].FillWeight = 180;
                 }
-                if (this.lanDeviceGrid.Columns.Contains("Источник имени"))
+                if (this.lanDeviceGrid.Columns.Contains("NameSource"))
                 {
-                    this.lanDeviceGrid.Columns["Источник имени"].FillWeight = 90;
+                    this.lanDeviceGrid.Columns["NameSource"].FillWeight = 90;
                 }
                 this.lanScanStatus.Text = "Найдено устройств: " + results.Count;
                 this.status.Text = "Сканирование завершено: найдено " + results.Count;
@@ -284,7 +284,7 @@ namespace PelmeVia.Tools
         }
         private async void RestartService()
         {
-            await this.ServiceCommandAsync(name => ServiceManagementService.ChangeState(name, "start"), false).ConfigureAwait(true);
+            await this.ServiceCommandAsync(name => ServiceManagementService.ChangeState(name, "restart"), false).ConfigureAwait(true);
         }
     }
 }

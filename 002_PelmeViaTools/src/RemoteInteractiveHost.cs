@@ -59,9 +59,9 @@ namespace PelmeVia.Tools
         }
 
         /// <summary>
-        /// Requests are read on a background thread; the curtain and the indicator are windows, so
-        /// they are shown and closed on this thread, which runs the message loop until the session
-        /// ends.
+        /// Requests are read on a background thread; the curtain and the indicator are windows, and
+        /// only the thread that blocked input can release it, so they are shown, blocked and closed
+        /// on this thread, which runs the message loop until the session ends.
         /// </summary>
         private static void Serve(Stream stream, string sessionId)
         {
@@ -91,8 +91,11 @@ namespace PelmeVia.Tools
                                     case "frame": Capture(frames, request, reply); break;
                                     case "curtain": ui.Invoke((MethodInvoker)delegate { if (Flag(request, "on")) curtain.Show(); else curtain.Dispose(); }); break;
                                     case "input":
-                                        if (watchdog == null) watchdog = new InputBlockWatchdog();
-                                        watchdog.Set(Flag(request, "block"));
+                                        ui.Invoke((MethodInvoker)delegate
+                                        {
+                                            if (watchdog == null) watchdog = new InputBlockWatchdog();
+                                            watchdog.Set(Flag(request, "block"));
+                                        });
                                         break;
                                     case "keepalive": if (watchdog != null) watchdog.KeepAlive(); break;
                                     case "indicator": ui.Invoke((MethodInvoker)delegate { indicator.Show(Value(request, "actor"), Value(request, "capabilities"), Flag(request, "unattended")); }); break;
@@ -109,8 +112,7 @@ namespace PelmeVia.Tools
                     finally
                     {
                         frames.Dispose();
-                        if (watchdog != null) watchdog.Dispose();
-                        try { ui.BeginInvoke((MethodInvoker)delegate { curtain.Dispose(); indicator.Dispose(); context.ExitThread(); }); }
+                        try { ui.BeginInvoke((MethodInvoker)delegate { if (watchdog != null) watchdog.Dispose(); curtain.Dispose(); indicator.Dispose(); context.ExitThread(); }); }
                         catch (InvalidOperationException) { }
                     }
                 });

@@ -13,6 +13,7 @@ namespace PelmeVia.Tools
     {
         private static readonly object Sync = new object();
         private static Dictionary<string, string> values;
+        private static bool loadFailed;
 
         public static void AttachSplitter(SplitContainer split, string key)
         {
@@ -143,8 +144,8 @@ namespace PelmeVia.Tools
         private static void EnsureLoaded()
         {
             if (values != null) return;
-            // Assigned before reading, so a failed or partial load is never retried and leaves
-            // whatever was read.
+            // Assigned before reading, so a failed load is never retried. Save then leaves the file
+            // alone, so the settings it holds are not replaced by this session's few.
             values = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             try
             {
@@ -162,11 +163,12 @@ namespace PelmeVia.Tools
                     catch { }
                 }
             }
-            catch { }
+            catch { loadFailed = true; }
         }
 
         private static void Save()
         {
+            if (loadFailed) return;
             try
             {
                 string path = StatePath();

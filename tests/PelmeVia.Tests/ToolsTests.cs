@@ -171,9 +171,9 @@ namespace PelmeVia.Tests
         {
             DateTime time = new DateTime(2026, 3, 4, 5, 6, 7);
             Assert.Null(DomainAccountService.BuildLockoutEvent("dc1", "user1", time, "9", new[] { "user12", "ADMIN", "PC1" }));
-            DomainLockoutEventInfo found = DomainAccountService.BuildLockoutEvent("dc1", "user1", time, "9", new[] { "USER1", "ADMIN", "S-1", "PC7" });
+            DomainLockoutEventInfo found = DomainAccountService.BuildLockoutEvent("dc1", "user1", time, "9", new[] { "USER1", "PC7", "S-1-5-21-1-2-3-1105", "S-1-5-18", "DC1$", "EXAMPLE", "0x3e7" });
             Assert.Equal("PC7", found.CallerComputer);
-            Assert.Equal("ADMIN", found.SubjectUser);
+            Assert.Equal("DC1$", found.SubjectUser);
             Assert.Equal("04.03.2026 05:06:07", found.Time);
             Assert.Equal("нет данных", DomainAccountService.BuildLockoutEvent("dc1", "user1", time, "9", new[] { "user1" }).SubjectUser);
         }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Runtime.CompilerServices;
 using System.Windows.Forms;
 
 namespace PelmeVia.Licensing
@@ -89,18 +90,19 @@ namespace PelmeVia.Licensing
         private static readonly Dictionary<string, Translation> Catalog = BuildCatalog();
         /// <summary>
         /// Keyed by the control instance, not by name, so two controls with the same name keep
-        /// separate state. The three dictionaries below do the same for menu items, grid columns
-        /// and list view column headers.
+        /// separate state. The three tables below do the same for menu items, grid columns and
+        /// list view column headers. The tables hold their keys weakly, so closed windows are not
+        /// kept alive.
         /// </summary>
-        private static readonly Dictionary<Control, TextState> OriginalControls = new Dictionary<Control, TextState>();
-        private static readonly Dictionary<ToolStripItem, TextState> OriginalMenuItems = new Dictionary<ToolStripItem, TextState>();
-        private static readonly Dictionary<DataGridViewColumn, TextState> OriginalColumns = new Dictionary<DataGridViewColumn, TextState>();
-        private static readonly Dictionary<ColumnHeader, TextState> OriginalListColumns = new Dictionary<ColumnHeader, TextState>();
+        private static readonly ConditionalWeakTable<Control, TextState> OriginalControls = new ConditionalWeakTable<Control, TextState>();
+        private static readonly ConditionalWeakTable<ToolStripItem, TextState> OriginalMenuItems = new ConditionalWeakTable<ToolStripItem, TextState>();
+        private static readonly ConditionalWeakTable<DataGridViewColumn, TextState> OriginalColumns = new ConditionalWeakTable<DataGridViewColumn, TextState>();
+        private static readonly ConditionalWeakTable<ColumnHeader, TextState> OriginalListColumns = new ConditionalWeakTable<ColumnHeader, TextState>();
         /// <summary>
         /// Forms the idle pass has already handled, so each is translated and considered for a
         /// selector once by that pass. SetLanguage ignores this set and reaches every open form.
         /// </summary>
-        private static readonly HashSet<Form> PreparedForms = new HashSet<Form>();
+        private static readonly ConditionalWeakTable<Form, object> PreparedForms = new ConditionalWeakTable<Form, object>();
 
         /// <summary>
         /// Set once by Initialize. Besides preventing a second Idle subscription, it stops
@@ -170,11 +172,11 @@ namespace PelmeVia.Licensing
                 {
                     // Disposed forms are skipped so no disposed control is touched. Prepared forms
                     // are skipped so each form is handled once.
-                    if (form == null || form.IsDisposed || PreparedForms.Contains(form)) continue;
+                    if (form == null || form.IsDisposed || PreparedForms.TryGetValue(form, out object prepared)) continue;
                     // Runs before the selector is added, so the selector is never part of this
                     // first pass.
                     Apply(form);
-                    PreparedForms.Add(form);
+                    PreparedForms.GetOrCreateValue(form);
                     // A selector is added only when the class is not locked to Russian and the
                     // client area is at least 500×300 at the moment of this pass. A 480×600 dialog
                     // gets none, and a form that is resized later is not reconsidered.
@@ -342,7 +344,7 @@ namespace PelmeVia.Licensing
                         // First time this column is seen, so its current header is taken as the
                         // source text.
                         state = new TextState { Original = column.HeaderText, Applied = column.HeaderText };
-                        OriginalColumns[column] = state;
+                        OriginalColumns.Add(column, state);
                     }
                     else if (!string.Equals(column.HeaderText, state.Applied, StringComparison.Ordinal))
                     {
@@ -378,6 +380,13 @@ namespace PelmeVia.Licensing
                     if (!string.Equals(item, translated, StringComparison.Ordinal)) combo.Items[index] = translated;
                 }
             }
+            else if (combo != null)
+            {
+                // A selector shows the language in force, also when it was picked in another
+                // window; its handler ignores the current code.
+                for (int index = 0; index < combo.Items.Count; index++)
+                    if (((LanguageItem)combo.Items[index]).Code == current) combo.SelectedIndex = index;
+            }
 
             // Same TextState scheme as the grid headers, applied to ListView column headers.
             ListView list = root as ListView;
@@ -389,7 +398,7 @@ namespace PelmeVia.Licensing
                     if (!OriginalListColumns.TryGetValue(column, out state))
                     {
                         state = new TextState { Original = column.Text, Applied = column.Text };
-                        OriginalListColumns[column] = state;
+                        OriginalListColumns.Add(column, state);
                     }
                     else if (!string.Equals(column.Text, state.Applied, StringComparison.Ordinal)) state.Original = column.Text;
                     state.Applied = Translate(state.Original);
@@ -405,8 +414,8 @@ namespace PelmeVia.Licensing
         /// </summary>
         private static void AddSelector(Form form)
         {
-            // The idle pass has already added the form, and a HashSet ignores the repeat.
-            PreparedForms.Add(form);
+            // The idle pass has already added the form, and GetOrCreateValue keeps the entry it has.
+            PreparedForms.GetOrCreateValue(form);
             ComboBox selector = new ComboBox();
             selector.Name = "PelmeViaLanguageSelector";
             // DropDownList allows no typed text, so SelectedItem is always one of the three
@@ -501,7 +510,7 @@ namespace PelmeVia.Licensing
             {
                 // First time this control is seen, so its current text is the source.
                 state = new TextState { Original = control.Text, Applied = control.Text };
-                OriginalControls[control] = state;
+                OriginalControls.Add(control, state);
             }
             else if (!string.Equals(control.Text, state.Applied, StringComparison.Ordinal))
             {
@@ -525,7 +534,7 @@ namespace PelmeVia.Licensing
             if (!OriginalMenuItems.TryGetValue(item, out state))
             {
                 state = new TextState { Original = item.Text, Applied = item.Text };
-                OriginalMenuItems[item] = state;
+                OriginalMenuItems.Add(item, state);
             }
             else if (!string.Equals(item.Text, state.Applied, StringComparison.Ordinal)) state.Original = item.Text;
             state.Applied = Translate(state.Original);

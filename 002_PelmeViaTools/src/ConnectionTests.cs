@@ -1,7 +1,0 @@
-using System.DirectoryServices;
-using System.Net.NetworkInformation;
-using System.Windows.Forms;
-
-namespace PelmeVia.Tools
-{
-}

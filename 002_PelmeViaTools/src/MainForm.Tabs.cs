@@ -358,124 +358,121 @@ namespace PelmeVia.Tools
             output.SuspendLayout();
             try
             {
-            // Every pass first resets the whole text to default formatting, so styling left over
-            // from an earlier report never lingers.
-            output.SelectAll();
-            output.SelectionColor = output.ForeColor;
-            output.SelectionBackColor = output.BackColor;
-            output.SelectionFont = output.Font;
+                // Every pass first resets the whole text to default formatting, so styling left over
+                // from an earlier report never lingers.
+                output.SelectAll();
+                output.SelectionColor = output.ForeColor;
+                output.SelectionBackColor = output.BackColor;
+                output.SelectionFont = output.Font;
 
-            string text = output.Text;
-            int index = 0;
-            bool currentInterfaceIsUp = false;
-            bool currentInterfaceHasValue = false;
-            string summaryHeader = LanguageManager.T("Имя ПК:");
-            string domainHeader = LanguageManager.T("Домен:");
-            string userHeader = LanguageManager.T("Пользователь:");
-            string networkHeader = LanguageManager.T("Сетевые интерфейсы:");
-            string connectivityHeader = "Доступность интернета:";
-            string lowDiskWarning = LanguageManager.T("ВНИМАНИЕ: свободно менее 10%");
-            string downText = LanguageManager.T("Down");
-            // One bold font is shared by all header lines. It is not disposed after the pass: a box
-            // that keeps the Font object to draw its text would fail on a disposed one.
-            Font headerFont = new Font(output.Font, FontStyle.Bold);
-            {
-            while (index < text.Length)
-            {
-                int nextLine = text.IndexOf('\n', index);
-                int lineEnd = nextLine < 0 ? text.Length : nextLine;
-                int length = lineEnd - index;
-                // This strips the CR of a CRLF ending so that the header comparisons see the bare
-                // line text.
-                if (length > 0 && text[index + length - 1] == '\r') length--;
-                string line = text.Substring(index, length);
-                bool isSummaryHeader = line.StartsWith(summaryHeader, StringComparison.Ordinal) ||
-                    line.StartsWith(domainHeader, StringComparison.Ordinal) ||
-                    line.StartsWith(userHeader, StringComparison.Ordinal);
-                bool isSectionHeader = string.Equals(line, networkHeader, StringComparison.Ordinal);
-                // A result line needs the marker at its start after trimming. The OK/НЕТ checks
-                // below match the marker anywhere, so they only pick the colour.
-                bool isResultHeader = string.Equals(line, connectivityHeader, StringComparison.Ordinal) ||
-                    line.StartsWith("Интернет:", StringComparison.Ordinal) ||
-                    line.TrimStart().StartsWith("[OK]", StringComparison.Ordinal) ||
-                    line.TrimStart().StartsWith("[НЕТ]", StringComparison.Ordinal);
-                bool isPingOk = line.IndexOf("[OK]", StringComparison.Ordinal) >= 0;
-                bool isPingNo = line.IndexOf("[НЕТ]", StringComparison.Ordinal) >= 0;
-                bool isLowDiskSpace = line.IndexOf(lowDiskWarning, StringComparison.Ordinal) >= 0;
-                // An interface line is indented by exactly two spaces. Four or more spaces mark
-                // the detail lines under it, so the second check keeps those from resetting the
-                // interface state.
-                bool isInterfaceHeader = currentInterfaceHasValue && line.StartsWith("  ", StringComparison.Ordinal) && !line.StartsWith("    ", StringComparison.Ordinal);
-                if (isSectionHeader)
+                string text = output.Text;
+                int index = 0;
+                bool currentInterfaceIsDown = false;
+                bool inNetworkSection = false;
+                string summaryHeader = LanguageManager.T("Имя ПК:");
+                string domainHeader = LanguageManager.T("Домен:");
+                string userHeader = LanguageManager.T("Пользователь:");
+                string networkHeader = LanguageManager.T("Сетевые интерфейсы:");
+                string connectivityHeader = "Доступность интернета:";
+                string lowDiskWarning = LanguageManager.T("ВНИМАНИЕ: свободно менее 10%");
+                string downText = LanguageManager.T("Down");
+                // One bold font is shared by all header lines. It is not disposed after the pass: a box
+                // that keeps the Font object to draw its text would fail on a disposed one.
+                Font headerFont = new Font(output.Font, FontStyle.Bold);
+                while (index < text.Length)
                 {
-                    // Tracking starts at the network section header and stays on for the rest of
-                    // the text. Lines before that header never get interface colouring.
-                    currentInterfaceHasValue = true;
-                    currentInterfaceIsUp = false;
-                }
-                else if (isInterfaceHeader)
-                {
-                    // The flag becomes true when an interface line contains the localized or the
-                    // English "Down" text. Such interfaces fall into the default-colour branch
-                    // below, and their IP lines are not highlighted.
-                    currentInterfaceIsUp = line.IndexOf(downText, StringComparison.OrdinalIgnoreCase) >= 0 ||
-                        line.IndexOf("Down", StringComparison.OrdinalIgnoreCase) >= 0;
-                }
-                bool isIpValue = currentInterfaceHasValue && !currentInterfaceIsUp &&
-                    line.TrimStart().StartsWith("IP:", StringComparison.Ordinal);
+                    int nextLine = text.IndexOf('\n', index);
+                    int lineEnd = nextLine < 0 ? text.Length : nextLine;
+                    int length = lineEnd - index;
+                    // This strips the CR of a CRLF ending so that the header comparisons see the bare
+                    // line text.
+                    if (length > 0 && text[index + length - 1] == '\r') length--;
+                    string line = text.Substring(index, length);
+                    bool isSummaryHeader = line.StartsWith(summaryHeader, StringComparison.Ordinal) ||
+                        line.StartsWith(domainHeader, StringComparison.Ordinal) ||
+                        line.StartsWith(userHeader, StringComparison.Ordinal);
+                    bool isSectionHeader = string.Equals(line, networkHeader, StringComparison.Ordinal);
+                    // A result line needs the marker at its start after trimming. The OK/НЕТ checks
+                    // below match the marker anywhere, so they only pick the colour.
+                    bool isResultHeader = string.Equals(line, connectivityHeader, StringComparison.Ordinal) ||
+                        line.StartsWith("Интернет:", StringComparison.Ordinal) ||
+                        line.TrimStart().StartsWith("[OK]", StringComparison.Ordinal) ||
+                        line.TrimStart().StartsWith("[НЕТ]", StringComparison.Ordinal);
+                    bool isPingOk = line.IndexOf("[OK]", StringComparison.Ordinal) >= 0;
+                    bool isPingNo = line.IndexOf("[НЕТ]", StringComparison.Ordinal) >= 0;
+                    bool isLowDiskSpace = line.IndexOf(lowDiskWarning, StringComparison.Ordinal) >= 0;
+                    // An interface line is indented by exactly two spaces. Four or more spaces mark
+                    // the detail lines under it, so the second check keeps those from resetting the
+                    // interface state.
+                    bool isInterfaceHeader = inNetworkSection && line.StartsWith("  ", StringComparison.Ordinal) && !line.StartsWith("    ", StringComparison.Ordinal);
+                    if (isSectionHeader)
+                    {
+                        // Tracking starts at the network section header and stays on for the rest of
+                        // the text. Lines before that header never get interface colouring.
+                        inNetworkSection = true;
+                        currentInterfaceIsDown = false;
+                    }
+                    else if (isInterfaceHeader)
+                    {
+                        // The flag becomes true when an interface line contains the localized or the
+                        // English "Down" text. Such interfaces fall into the default-colour branch
+                        // below, and their IP lines are not highlighted.
+                        currentInterfaceIsDown = line.IndexOf(downText, StringComparison.OrdinalIgnoreCase) >= 0 ||
+                            line.IndexOf("Down", StringComparison.OrdinalIgnoreCase) >= 0;
+                    }
+                    bool isIpValue = inNetworkSection && !currentInterfaceIsDown &&
+                        line.TrimStart().StartsWith("IP:", StringComparison.Ordinal);
 
-                if (length > 0 && isSummaryHeader)
-                {
-                    output.Select(index, length);
-                    output.SelectionColor = Ui.Navy;
-                    output.SelectionBackColor = Ui.ReportHighlight;
-                    output.SelectionFont = headerFont;
-                }
-                else if (length > 0 && currentInterfaceHasValue && !currentInterfaceIsUp)
-                {
-                    output.Select(index, length);
-                    output.SelectionColor = Ui.NetworkText;
-                    if (isSectionHeader || (line.StartsWith("  ", StringComparison.Ordinal) && !line.StartsWith("    ", StringComparison.Ordinal)))
+                    if (length > 0 && isSummaryHeader)
+                    {
+                        output.Select(index, length);
+                        output.SelectionColor = Ui.Navy;
+                        output.SelectionBackColor = Ui.ReportHighlight;
                         output.SelectionFont = headerFont;
-                }
-                else if (length > 0 && currentInterfaceHasValue && currentInterfaceIsUp)
-                {
-                    output.Select(index, length);
-                    output.SelectionColor = SystemColors.WindowText;
-                    output.SelectionBackColor = output.BackColor;
-                    output.SelectionFont = output.Font;
-                }
-                // This runs after the colour branches above, so an IP line keeps their background
-                // but takes the IP colour and bold font.
-                if (length > 0 && isIpValue)
-                {
-                    output.Select(index, length);
-                    output.SelectionColor = Ui.IpAddressText;
-                    output.SelectionFont = headerFont;
-                }
-                // A low-disk warning takes precedence over the result-line styling, even when the
-                // same line also contains a ping marker.
-                if (length > 0 && isLowDiskSpace)
-                {
-                    output.Select(index, length);
-                    output.SelectionColor = Ui.WarningText;
-                    output.SelectionBackColor = Ui.WarningBackground;
-                    output.SelectionFont = headerFont;
-                }
-                else if (length > 0 && isResultHeader)
-                {
-                    output.Select(index, length);
-                    if (isPingOk) { output.SelectionColor = Ui.SuccessText; output.SelectionBackColor = Ui.SuccessBackground; }
-                    else if (isPingNo) { output.SelectionColor = Ui.WarningText; output.SelectionBackColor = Ui.WarningBackground; }
-                    else output.SelectionColor = Ui.Navy;
-                    output.SelectionFont = headerFont;
-                }
+                    }
+                    else if (length > 0 && inNetworkSection && !currentInterfaceIsDown)
+                    {
+                        output.Select(index, length);
+                        output.SelectionColor = Ui.NetworkText;
+                        if (isSectionHeader || (line.StartsWith("  ", StringComparison.Ordinal) && !line.StartsWith("    ", StringComparison.Ordinal)))
+                            output.SelectionFont = headerFont;
+                    }
+                    else if (length > 0 && inNetworkSection && currentInterfaceIsDown)
+                    {
+                        output.Select(index, length);
+                        output.SelectionColor = SystemColors.WindowText;
+                        output.SelectionBackColor = output.BackColor;
+                        output.SelectionFont = output.Font;
+                    }
+                    // This runs after the colour branches above, so an IP line keeps their background
+                    // but takes the IP colour and bold font.
+                    if (length > 0 && isIpValue)
+                    {
+                        output.Select(index, length);
+                        output.SelectionColor = Ui.IpAddressText;
+                        output.SelectionFont = headerFont;
+                    }
+                    // A low-disk warning takes precedence over the result-line styling, even when the
+                    // same line also contains a ping marker.
+                    if (length > 0 && isLowDiskSpace)
+                    {
+                        output.Select(index, length);
+                        output.SelectionColor = Ui.WarningText;
+                        output.SelectionBackColor = Ui.WarningBackground;
+                        output.SelectionFont = headerFont;
+                    }
+                    else if (length > 0 && isResultHeader)
+                    {
+                        output.Select(index, length);
+                        if (isPingOk) { output.SelectionColor = Ui.SuccessText; output.SelectionBackColor = Ui.SuccessBackground; }
+                        else if (isPingNo) { output.SelectionColor = Ui.WarningText; output.SelectionBackColor = Ui.WarningBackground; }
+                        else output.SelectionColor = Ui.Navy;
+                        output.SelectionFont = headerFont;
+                    }
 
-
-                if (nextLine < 0) break;
-                index = nextLine + 1;
-            }
-            }
+                    if (nextLine < 0) break;
+                    index = nextLine + 1;
+                }
             }
             finally
             {

@@ -1,4 +1,3 @@
-#nullable disable
 using PelmeVia.Licensing;
 using System;
 using System.Collections.Generic;
@@ -266,10 +265,10 @@ namespace PelmeVia.Tools
         {
             string targetDistinguishedName;
             string targetName;
-            bool isComputer;
-            bool isWorkstationGroup;
+            bool isDisabled;
+            bool isLocked;
 
-            if (!domainAdminMode.Checked || domainSession == null || !TryGetDomainAdminTarget(out targetDistinguishedName, out targetName, out isComputer, out isWorkstationGroup))
+            if (!domainAdminMode.Checked || domainSession == null || !TryGetDomainAdminTarget(out targetDistinguishedName, out targetName, out isDisabled, out isLocked))
             {
                 MessageBox.Show(this, LanguageManager.T("Включите административный режим и выберите пользователя."), "SolneVel",
                                 MessageBoxButtons.OK, MessageBoxIcon.Warning);
@@ -281,13 +280,13 @@ namespace PelmeVia.Tools
 
             if (action == DomainAdminAction.ResetPassword)
             {
-                using (PasswordResetDialog prd = new PasswordResetDialog(targetName))
+                using (PasswordResetDialog dialog = new PasswordResetDialog(targetName))
                 {
                     // A cancelled dialog returns before confirmation, so nothing is performed or
                     // audited.
-                    if (prd.ShowDialog(this) != DialogResult.OK) return;
-                    passwordValue = prd.PasswordValue;
-                    requirePasswordChange = prd.RequireChangeValue;
+                    if (dialog.ShowDialog(this) != DialogResult.OK) return;
+                    passwordValue = dialog.PasswordValue;
+                    requirePasswordChange = dialog.RequireChangeValue;
                 }
             }
 

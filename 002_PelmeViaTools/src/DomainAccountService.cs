@@ -374,8 +374,7 @@ namespace PelmeVia.Tools
                 BuildLdapPath(normalizedController, distinguishedName), username, password))
             {
                 // Явная проверка NativeObject выполняет подключение до записи атрибутов.
-                object nativeObject = entry.NativeObject;
-                _ = nativeObject;
+                _ = entry.NativeObject;
                 // Only an object whose schema class name is user is accepted. Anything else is
                 // refused before any attribute is written.
                 if (!string.Equals(entry.SchemaClassName, "user", StringComparison.OrdinalIgnoreCase))
@@ -409,7 +408,7 @@ namespace PelmeVia.Tools
                             throw new ArgumentException("Новый пароль не задан.");
                         // SetPassword acts when invoked. Only the pwdLastSet change below is
                         // staged, and it is written by the CommitChanges call after the switch.
-                        entry.Invoke("SetPassword", new Object[] { newPassword });
+                        entry.Invoke("SetPassword", new object[] { newPassword });
                         if (requirePasswordChange)
                             entry.Properties["pwdLastSet"].Value = 0L;
                         break;

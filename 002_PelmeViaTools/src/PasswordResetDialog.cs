@@ -30,8 +30,8 @@ namespace PelmeVia.Tools
             description.Left = 14; description.Top = 12; description.Width = 470; description.Height = 42;
             description.Text = PelmeVia.Licensing.LanguageManager.T("Новый пароль будет установлен для:") + " " + accountName;
 
-            Label label = new Label(); label.AutoSize = true; label.Left = 14; label.Top = 67;
-            label.Text = PelmeVia.Licensing.LanguageManager.T("Новый пароль:");
+            Label passwordLabel = new Label(); passwordLabel.AutoSize = true; passwordLabel.Left = 14; passwordLabel.Top = 67;
+            passwordLabel.Text = PelmeVia.Licensing.LanguageManager.T("Новый пароль:");
             password.SetBounds(145, 63, 337, 24); password.UseSystemPasswordChar = true;
             Label confirmLabel = new Label(); confirmLabel.AutoSize = true; confirmLabel.Left = 14; confirmLabel.Top = 103;
             confirmLabel.Text = PelmeVia.Licensing.LanguageManager.T("Повторите пароль:");
@@ -60,7 +60,7 @@ namespace PelmeVia.Tools
                 DialogResult = DialogResult.OK; Close();
             };
 
-            Controls.Add(description); Controls.Add(label); Controls.Add(password); Controls.Add(confirmLabel); Controls.Add(confirmation); Controls.Add(requireChange); Controls.Add(ok); Controls.Add(cancel);
+            Controls.Add(description); Controls.Add(passwordLabel); Controls.Add(password); Controls.Add(confirmLabel); Controls.Add(confirmation); Controls.Add(requireChange); Controls.Add(ok); Controls.Add(cancel);
             // Enter runs ok and its checks; Escape closes with Cancel.
             AcceptButton = ok; CancelButton = cancel;
         }

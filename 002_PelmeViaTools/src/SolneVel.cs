@@ -14,7 +14,6 @@ using System.ServiceProcess;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using Microsoft.Win32;
-using LsProto = PelmeVia.Remote.Protocol;
 using Org.BouncyCastle.Asn1;
 using Org.BouncyCastle.Asn1.X500;
 using Org.BouncyCastle.Asn1.X509;
@@ -117,8 +116,8 @@ namespace PelmeVia.Tools
                                 // seen in both registry views is listed only once, under the
                                 // 64-bit view, which is read first. The same name and command in
                                 // Run and RunOnce also collapse into one entry.
-                                var key2 = scope + "|" + name + "|" + value;
-                                if (seen.Add(key2))
+                                var seenKey = scope + "|" + name + "|" + value;
+                                if (seen.Add(seenKey))
                                     entries.Add(new StartupEntry {
                                         IsEnabled = true, Source = source, Scope = scope, Name = name, Command = value,
                                         RequiresAdministrator = hive == RegistryHive.LocalMachine, Kind = "Registry", Hive = hive, View = view,
@@ -184,17 +183,17 @@ namespace PelmeVia.Tools
                 }
                 var disabled = GetDisabledFolder(folder);
                 if (!Directory.Exists(disabled)) return;
-                foreach (var file2 in Directory.GetFiles(disabled))
+                foreach (var disabledFile in Directory.GetFiles(disabled))
                 {
-                    var fileName = Path.GetFileName(file2);
+                    var fileName = Path.GetFileName(disabledFile);
                     // A file without "__" keeps its whole name as the display and restore name.
                     var split = fileName.IndexOf("__", StringComparison.Ordinal);
                     var name = split >= 0 ? fileName.Substring(split + 2) : fileName;
-                    var key2 = scope + "|disabled-folder|" + file2;
-                    if (seen.Add(key2))
+                    var disabledKey = scope + "|disabled-folder|" + disabledFile;
+                    if (seen.Add(disabledKey))
                         entries.Add(new StartupEntry {
                             IsEnabled = false, Source = "Папка Автозагрузка", Scope = scope, Name = name, Command = Path.Combine(folder, name),
-                            RequiresAdministrator = requiresAdministrator, Kind = "File", FilePath = file2, OriginalFolder = folder });
+                            RequiresAdministrator = requiresAdministrator, Kind = "File", FilePath = disabledFile, OriginalFolder = folder });
                 }
             }
             catch { }

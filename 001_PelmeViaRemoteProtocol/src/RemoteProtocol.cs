@@ -398,7 +398,7 @@ namespace PelmeVia.Remote.Protocol
                 // The probe frame is "LSPB" plus version byte 1, five bytes in all.
                 var probe = Encoding.ASCII.GetBytes("LSPB");
                 stream.Write(probe, 0, probe.Length);
-                stream.WriteByte(1); // protocol version
+                stream.WriteByte(RemoteProtocolInfo.Version);
                 stream.Flush();
                 var response = stream.ReadByte();
                 return response == 2 ? 2 : (response == 1 ? 1 : 0);
@@ -451,7 +451,7 @@ namespace PelmeVia.Remote.Protocol
                     }
                 }
                 // Version 2 is used only when a gateway ticket must be supplied.
-                stream.WriteByte((byte)(ticket == null ? 1 : 2));
+                stream.WriteByte((byte)(ticket == null ? RemoteProtocolInfo.Version : RemoteProtocolInfo.GatewayProtocolVersion));
                 stream.WriteByte(roleCode);
                 var idBytes = parsed.ToByteArray();
                 stream.Write(idBytes, 0, idBytes.Length);

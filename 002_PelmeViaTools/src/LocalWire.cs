@@ -19,8 +19,8 @@ stream.Flush();
 public static RemoteMessage Read(Stream stream)
 {
 int length=BitConverter.ToInt32(Exact(stream,4),0);
-// Rejects zero, negative and over 20 MiB (20 × 1024 × 1024) lengths before allocating.
-if(length<1||length>20971520)throw new InvalidDataException("Local message is invalid.");
+// Rejects zero, negative and over 20 MiB lengths before allocating.
+if(length<1||length>RemoteProtocolInfo.MaximumEncryptedFrameBytes)throw new InvalidDataException("Local message is invalid.");
 return RemoteMessageJson.Deserialize(Exact(stream,length));
 }
 

@@ -427,7 +427,7 @@ namespace PelmeVia.Remote.Protocol
             }
             var roleCode = string.Equals(role, "admin", StringComparison.OrdinalIgnoreCase) ? (byte)1
                 : string.Equals(role, "endpoint", StringComparison.OrdinalIgnoreCase) ? (byte)2 : (byte)0;
-            if (roleCode == (byte)0)
+            if (roleCode == 0)
             {
                 throw new InvalidDataException("Remote peer role is invalid.");
             }

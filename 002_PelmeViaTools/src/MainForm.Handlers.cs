@@ -149,15 +149,14 @@ namespace PelmeVia.Tools {
             if (startupEntry == null || startupEntry.IsEnabled == enable) {
                 return;
             }
-            string verb = (enable ? "включить" : "отключить");
+            string verb = enable ? "включить" : "отключить";
             // Capitalises the first letter: "включить" becomes "Включить".
-            string question = string.Format("{0} элемент автозагрузки?\r\n\r\nИмя: {1}\r\nОбласть: {2}\r\nИсточник: {3}\r\n\r\nКоманда: {4}", new object[] {
+            string question = string.Format("{0} элемент автозагрузки?\r\n\r\nИмя: {1}\r\nОбласть: {2}\r\nИсточник: {3}\r\n\r\nКоманда: {4}",
                         char.ToUpper(verb[0]) + verb.Substring(1),
                         startupEntry.Name,
                         startupEntry.Scope,
                         startupEntry.Source,
-                        startupEntry.Command
-                });
+                        startupEntry.Command);
             // Without administrator rights the note is only appended. The user can still confirm,
             // and a failure in SetEnabled is shown by the catch below.
             if (startupEntry.RequiresAdministrator && !StartupService.IsAdministrator()) {
@@ -455,13 +454,12 @@ namespace PelmeVia.Tools {
                 if (!File.Exists(executablePath)) {
                     executablePath = relativePath;
                 }
-                ProcessStartInfo processStartInfo = new ProcessStartInfo {
+                Process.Start(new ProcessStartInfo {
                     FileName = executablePath,
                     WorkingDirectory = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),
                     UseShellExecute = true,
                     Verb = "runas"
-                };
-                Process.Start(processStartInfo);
+                });
                 status.Text = displayName + " запущен с запросом прав администратора";
             } catch (Win32Exception ex) {
                 // As in ClearDnsCache, a declined UAC prompt (ERROR_CANCELLED) only updates the

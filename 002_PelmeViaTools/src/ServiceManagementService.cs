@@ -93,22 +93,22 @@ namespace PelmeVia.Tools
                 // Falls back to a search by name through the process path.
                 scPath = "sc.exe";
             }
-            using (Process p = new Process())
+            using (Process process = new Process())
             {
                 // sc.exe expects a space after "start="; quotes are stripped so the name stays one
                 // quoted argument.
-                p.StartInfo = new ProcessStartInfo { FileName = scPath, Arguments = "config \"" + serviceName.Replace("\"", "") + "\" start= " + scMode, UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true, WindowStyle = ProcessWindowStyle.Hidden };
-                p.Start();
-                if (!p.WaitForExit(12000))
+                process.StartInfo = new ProcessStartInfo { FileName = scPath, Arguments = "config \"" + serviceName.Replace("\"", "") + "\" start= " + scMode, UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true, WindowStyle = ProcessWindowStyle.Hidden };
+                process.Start();
+                if (!process.WaitForExit(12000))
                 {
                     // Kill can throw if the process exits just after the wait; that is ignored so
                     // the timeout is what gets reported.
-                    try { p.Kill(); } catch { }
+                    try { process.Kill(); } catch { }
                     throw new System.TimeoutException("Windows не ответила при изменении типа запуска службы.");
                 }
-                string output = p.StandardOutput.ReadToEnd() + " " + p.StandardError.ReadToEnd();
+                string output = process.StandardOutput.ReadToEnd() + " " + process.StandardError.ReadToEnd();
                 // Any non-zero exit is reported together with sc.exe's output.
-                if (p.ExitCode != 0)
+                if (process.ExitCode != 0)
                 {
                     throw new InvalidOperationException("Не удалось изменить тип запуска службы. Запустите SolneVel от имени администратора. " + output.Trim());
                 }
